@@ -1,0 +1,25 @@
+using System.Text.Json;
+
+namespace CPod.App
+{
+    /// <summary>
+    /// Under System.Text.Json these members serialize as numbers by default, so reordering changes
+    /// a stored value's meaning.
+    /// </summary>
+    public enum ModelDrawMode : int
+    {
+        Wireframe,
+        Flat,
+        Textured,
+    }
+
+    /// <summary>
+    /// Target directory for the Windows shell shortcut entry point.
+    /// </summary>
+    public enum ShortcutTarget : int
+    {
+        Desktop,
+        SendTo,
+        StartMenuPrograms,
+    }
+}
