@@ -56,12 +56,12 @@ public sealed class PodArchive : IDisposable
     // ------------------------------------------------------------------ open / create
 
     private static FileShare ShareFor(PodOpenMode mode)
-        => mode == PodOpenMode.ReadOnly ? FileShare.Read : FileShare.Read | FileShare.Write | FileShare.Delete;
+        => mode == PodOpenMode.Reference ? FileShare.Read : FileShare.Read | FileShare.Write | FileShare.Delete;
 
     public static PodArchive Open(string path, IPodFormat? format = null,
                                   PodOpenMode mode = PodOpenMode.Edit)
     {
-        var source = new FileStream(path, FileMode.Open, FileAccess.Read, ShareFor(mode), 0,
+        var source = new FileStream(path, FileMode.Open, FileAccess.Read, ShareFor(mode), 1,
                                     FileOptions.RandomAccess);
         try
         {
@@ -376,7 +376,7 @@ public sealed class PodArchive : IDisposable
     {
         _source?.Dispose();
         _source = new FileStream(path, FileMode.Open, FileAccess.Read,
-                                 FileShare.Read, 0, FileOptions.RandomAccess);
+                                 FileShare.Read, 1, FileOptions.RandomAccess);
         FilePath = path;
 
         // Re-read so entries saved by this pass point at the *new* file, and the baseline
@@ -407,7 +407,7 @@ public sealed class PodArchive : IDisposable
         try
         {
             using var dest = new FileStream(destinationFile, FileMode.Create, FileAccess.Write,
-                                            FileShare.None, 0, FileOptions.SequentialScan);
+                                            FileShare.None, 1 << 16, FileOptions.SequentialScan);
             entry.Payload.CopyTo(dest, arr);
         }
         finally { ArrayPool<byte>.Shared.Return(arr); }
@@ -477,7 +477,7 @@ public sealed class PodArchive : IDisposable
                 }
 
                 using (var dest = new FileStream(outPath, FileMode.Create, FileAccess.Write,
-                                                 FileShare.None, 0, FileOptions.SequentialScan))
+                                                 FileShare.None, 1 << 16, FileOptions.SequentialScan))
                 {
                     entry.Payload.CopyTo(dest, arr, ct);
                 }

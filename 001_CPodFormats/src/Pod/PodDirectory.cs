@@ -22,3 +22,11 @@ public enum PodOpenMode
 
     Reference,
 }
+
+/// <summary>The comment and the entries of a pod, in on-disk order.</summary>
+public sealed class PodDirectory
+{
+    public string Comment { get; set; } = "";
+
+    public List<PodEntry> Entries { get; } = [];
+}
