@@ -108,26 +108,6 @@ public sealed class TrackVersion
 		=> path.EndsWith(".TXV", StringComparison.OrdinalIgnoreCase);
 }
 
-/// <summary>
-/// A consistency problem with a track's recorded version, or with a folder's
-/// history. <see cref="LegacyDowngradeInstalled"/> and
-/// <see cref="HdMixedWithDxv"/> are checked from the folder, not from one
-/// track.
-/// </summary>
-public enum VersionIssue
-{
-	/// <summary>The version record is absent or unreadable.</summary>
-	Missing,
-	/// <summary>Not formatVersion 2 with legacyFallback 0.</summary>
-	Downgrade,
-	/// <summary>The folder uses the HD world but this track's detail data
-	/// does not match it.</summary>
-	HdMixedWithDxv,
-	/// <summary>A legacy track is installed in a folder whose tracks share
-	/// one set of detail data.</summary>
-	LegacyDowngradeInstalled,
-}
-
 /// <param name="Detail">the recorded value, or the problem's human reason</param>
 /// <param name="Field">the record key the finding needs, where it is one of
 /// TrackVersion's own keys. Other findings point at a folder rather than a key
