@@ -35,6 +35,9 @@ public sealed class AppSettings
     /// <summary>Dark game-themed skin (View menu).</summary>
     public bool DarkMode { get; set; }
 
+    /// <summary>Set off by View → Refresh (F5).</summary>
+    public bool FloppySpeed { get; set; }
+
     /// <summary>Check injections against the retail game's own load limits.</summary>
     public bool CheckRetailLimits { get; set; }
 

@@ -16,9 +16,9 @@ public sealed class ExtractOptionsForm : Form
     /// </summary>
     public string Folder => _folder.Text;
     /// <summary>
-    /// There are only two radios, so anything but Flat means Hierarchical.
+    /// There are only two radios, so anything but Flat means PreserveDirectories.
     /// </summary>
-    public PodArchive.ExtractLayout SelectedLayout => _flat.Checked ? PodArchive.ExtractLayout.Flat : PodArchive.ExtractLayout.Hierarchical;
+    public PodArchive.ExtractLayout SelectedLayout => _flat.Checked ? PodArchive.ExtractLayout.Flat : PodArchive.ExtractLayout.PreserveDirectories;
     /// <summary>
     /// When the option isn't offered, the checkbox is hidden but still ticked. Visibility is
     /// therefore checked too, so the result is false.

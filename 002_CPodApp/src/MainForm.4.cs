@@ -330,7 +330,7 @@ public sealed partial class MainForm : Form
         RenderModel();
     }
 
-    /// F — dead ahead from the driver's eye instead of orbiting; F again to go
+    /// E — dead ahead from the driver's eye instead of orbiting; E again to go
     /// back to the orbit.
     private void ToggleEyeView()
     {
@@ -756,19 +756,21 @@ public sealed partial class MainForm : Form
         // The form sees keys first; leave them to a focused editor.
         KeyDown += (s, e) =>
         {
-            if (_textRenderEdit.Focused || _editsTab.ContainsFocus)
+            // With no model shown, the keys stay with the list (arrows move through it).
+            if (_text.Focused || _search.Focused || _model == null)
                 return;
-            // Keys go to the cockpit when it's open: the arrows and `F` mean that
-            // view, and nothing else works on this page yet.
+            // Keys go to the cockpit when it's open: `E` means the driver's-eye view, and the
+            // arrows and draw modes work as on a model.
             if (_cockpit != null)
             {
                 switch (e.KeyCode)
                 {
-                    case Keys.F:
+                    case Keys.E:
                         ToggleEyeView();
                         e.SuppressKeyPress = true;
                         return;
                     case Keys.Left: case Keys.Right: case Keys.Up: case Keys.Down:
+                    case Keys.T: case Keys.F: case Keys.W:
                         break; // the default key handler below
                     // Inside a cockpit, A, Home and every other key are left alone.
                     default:
@@ -777,6 +779,19 @@ public sealed partial class MainForm : Form
             }
             switch (e.KeyCode)
             {
+                case Keys.T:
+                    _drawMode = ModelDrawMode.Textured;
+                    break;
+                case Keys.F:
+                    _drawMode = ModelDrawMode.Flat;
+                    break;
+                case Keys.W:
+                    _drawMode = ModelDrawMode.Wireframe;
+                    break;
+                case Keys.V:     // redrawn by the menu item's CheckedChanged
+                    ToggleDrawVertices();
+                    e.SuppressKeyPress = true;
+                    return;
                 case Keys.A:     // keyframe animation: play / pause
                     ToggleKeyframePlayback();
                     break;

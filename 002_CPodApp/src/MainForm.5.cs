@@ -33,7 +33,7 @@ namespace CPod.App
     /// <summary>Draws an .ACT palette as a 16x16 grid of its 256 colours.</summary>
     private void ShowPalette( PodEntry entry )
     {
-      ShowModelSurface( visible: false );
+      ShowModelSurface( model: false );
       _enlarge = () => DecodeEntryToSurface( entry );
 
       var bytes = _archive!.Read( entry );
@@ -512,7 +512,7 @@ namespace CPod.App
 
     private void ShowAudio( PodEntry entry )
     {
-      ShowModelSurface( visible: false );
+      ShowModelSurface( model: false );
       _image.Image  = null;
       _enlarge     = null;
       _tabs.SelectedIndex = 0;

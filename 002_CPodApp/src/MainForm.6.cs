@@ -439,7 +439,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            string exe = Environment.ProcessPath ?? "";
+            string exe = typeof(MainForm).Assembly.Location;
             // An empty process path or any extraction failure yields null, leaving the form with
             // its default icon.
             return exe.Length > 0 ? Icon.ExtractAssociatedIcon(exe) : null;

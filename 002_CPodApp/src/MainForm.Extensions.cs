@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form
 
         // This only chooses the wording of the progress label. Save makes its own decision about
         // rebuilding.
-        var mode = (_archive.DetectChanges() & ArchiveChanges.StructureChanged) != 0
+        var mode = (_archive.DetectChanges() & PodChange.Layout) != 0
             ? "rebuilding" : "patching in place";
         // The backup choice is copied from the settings on every save, so changing the setting
         // takes effect on the next save.
@@ -299,6 +299,35 @@ public sealed partial class MainForm : Form
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
 
         await SaveAsync(dlg.FileName);
+    }
+
+    /// <summary>Opens the archive's own file again, dropping every edit since it was saved.</summary>
+    private Task ReopenAsync()
+    {
+        if (_archive?.FilePath is not { } path) return Task.CompletedTask;
+        // The menu item says the changes are discarded, so nothing is asked.
+        _archive.Dispose();
+        _archive = null;
+        LoadArchive(path);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Writes the archive's entry paths as a build list where the user picks.</summary>
+    private void SaveListAs(object? sender, EventArgs e)
+    {
+        if (_archive is null) return;
+        using var dlg = new SaveFileDialog
+        {
+            Filter = "Build lists (*.lst)|*.lst|All Files (*.*)|*.*",
+            FileName = Path.ChangeExtension(Path.GetFileName(_archive.FilePath ?? "Untitled.pod"), ".lst"),
+        };
+        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        try
+        {
+            _archive.WriteListFile(dlg.FileName);
+            SetStatus("List saved as " + dlg.FileName);
+        }
+        catch (Exception ex) { Error("Could not save the list", ex); }
     }
 
     // --- extraction ---------------------------------------------------------

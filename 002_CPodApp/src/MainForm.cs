@@ -57,7 +57,7 @@ public sealed partial class MainForm : Form
 
     private readonly ModelRenderer _renderer = new();
     private readonly GlModelControl _gl = new();
-    private double _yaw = 0.6, _pitch = 0.35;
+    private double _yaw = 35, _pitch = 22;
     private ModelDrawMode _drawMode = ModelDrawMode.Textured;
     private BinModel _model;
     private Dictionary<string, Surface> _modelTextures;
@@ -127,12 +127,12 @@ public sealed partial class MainForm : Form
     private void BuildMenu()
     {
         var file = new ToolStripMenuItem("&File");
-        file.DropDownItems.Add(Item("&New", Keys.Control | Keys.N, async delegate { await NewAsync(); }));
-        file.DropDownItems.Add(Item("&Open…", Keys.Control | Keys.O, async delegate { await Open(); }));
-        file.DropDownItems.Add(Item("&Save", Keys.Control | Keys.S, async delegate { await SaveAsync(); }));
+        file.DropDownItems.Add(Item("&New", Keys.Control | Keys.N, delegate { NewArchive(); }));
+        file.DropDownItems.Add(Item("&Open…", Keys.Control | Keys.O, delegate { OpenArchive(); }));
+        file.DropDownItems.Add(Item("&Save", Keys.Control | Keys.S, async delegate { await SaveAsync(null); }));
         file.DropDownItems.Add(Item("Save &As…", Keys.None, async delegate { await SaveAsAsync(); }));
         var keepBackup = new ToolStripMenuItem("&Keep .bak Backup on Save") { CheckOnClick = true };
-        keepBackup.Click += delegate { _settings.KeepBackupOnSave = keepBackup.Checked; Save(); };
+        keepBackup.Click += delegate { _settings.KeepBackupOnSave = keepBackup.Checked; _settings.Save(); };
         // The check mark is re-read from settings each time the menu opens, so it shows the stored
         // value.
         file.DropDownOpening += delegate { keepBackup.Checked = _settings.KeepBackupOnSave; };
@@ -149,7 +149,7 @@ public sealed partial class MainForm : Form
             {
                 // Each recent item opens its own path.
                 var target = path;
-                recent.DropDownItems.Add(Item(target, Keys.None, async delegate { await OpenFileAsync(target); }));
+                recent.DropDownItems.Add(Item(target, Keys.None, delegate { LoadArchive(target); }));
             }
             // With no recent files, the submenu is disabled rather than shown empty.
             recent.Enabled = recent.DropDownItems.Count > 0;
@@ -163,7 +163,7 @@ public sealed partial class MainForm : Form
         file.DropDownItems.Add(Item("E&xit", Keys.None, delegate { Close(); }));
 
         var edit = new ToolStripMenuItem("&Edit");
-        edit.DropDownItems.Add(Item("&Add Files…", Keys.Insert, async delegate { await AddFilesAsync(); }));
+        edit.DropDownItems.Add(Item("&Add Files…", Keys.Insert, delegate { AddFiles(); }));
         edit.DropDownItems.Add(Item("&Extract…", Keys.Control | Keys.E, async delegate { await ExtractSelectedAsync(); }));
         edit.DropDownItems.Add(Item("Extract &All…", Keys.None, async delegate { await ExtractAllAsync(); }));
         edit.DropDownItems.Add(new ToolStripSeparator());
@@ -175,7 +175,7 @@ public sealed partial class MainForm : Form
         edit.DropDownItems.Add(new ToolStripSeparator());
         edit.DropDownItems.Add(Item("Edit &Comment…", Keys.None, delegate { EditComment(); }));
         edit.DropDownItems.Add(new ToolStripSeparator());
-        edit.DropDownItems.Add(Item("Pre&ferences…", Keys.Control | Keys.P, delegate { Preferences(); }));
+        edit.DropDownItems.Add(Item("Pre&ferences…", Keys.Control | Keys.P, delegate { ShowSettings(); }));
 
         var view = new ToolStripMenuItem("&View");
         var dark = new ToolStripMenuItem("&Dark Mode") { CheckOnClick = true, Checked = _settings.DarkMode };
@@ -192,31 +192,31 @@ public sealed partial class MainForm : Form
             _drawVertices = _drawVertsItem.Checked;
             // The vertex toggle redraws at once instead of waiting for the next interaction.
             _gl.Invalidate();
-            _renderer.RequestDraw();
+            RenderModel();
         };
         view.DropDownItems.Add(_drawVertsItem);
         view.DropDownItems.Add(new ToolStripSeparator());
         view.DropDownItems.Add(Item("&Find…", Keys.Control | Keys.F, delegate { _search.Focus(); _search.SelectAll(); }));
         view.DropDownItems.Add(Item("Find &Next", Keys.F3, delegate { FindNext(); }));
         // F5 turns FloppySpeed off before refreshing the view.
-        view.DropDownItems.Add(Item("&Refresh", Keys.F5, delegate { _settings.FloppySpeed = false; RefreshView(); Info("Updated."); }));
+        view.DropDownItems.Add(Item("&Refresh", Keys.F5, delegate { _settings.FloppySpeed = false; RefreshList(); SetStatus("Updated."); }));
 
         var tools = new ToolStripMenuItem("&Tools");
         tools.DropDownItems.Add(Item("&Batch Convert…", Keys.Control | Keys.B, delegate { BatchConvert(); }));
         tools.DropDownItems.Add(new ToolStripSeparator());
-        tools.DropDownItems.Add(Item("&PodZip — stock file reduction…", Keys.Control | Keys.Shift | Keys.P, delegate { PodZipDialog(); }));
+        tools.DropDownItems.Add(Item("&PodZip — stock file reduction…", Keys.Control | Keys.Shift | Keys.P, delegate { ShowPodZip(); }));
         tools.DropDownItems.Add(new ToolStripSeparator());
-        tools.DropDownItems.Add(Item("&Windows Integration…", Keys.None, delegate { WindowsIntegration(); }));
+        tools.DropDownItems.Add(Item("&Windows Integration…", Keys.None, delegate { ShowIntegration(); }));
 
         var game = new ToolStripMenuItem("&Game");
-        game.DropDownItems.Add(Item("&Load Order (POD.INI)…", Keys.Control | Keys.L, delegate { ManageLoadOrder(); }));
+        game.DropDownItems.Add(Item("&Load Order (POD.INI)…", Keys.Control | Keys.L, delegate { ShowPodIni(); }));
         game.DropDownItems.Add(new ToolStripSeparator());
-        game.DropDownItems.Add(Item("Locate MTM2 &Folder…", Keys.None, delegate { LocateMtm2Folder(); }));
+        game.DropDownItems.Add(Item("Locate MTM2 &Folder…", Keys.None, delegate { LocateGameFolder(); }));
 
         var help = new ToolStripMenuItem("&Help");
-        help.DropDownItems.Add(Item("&Keyboard Shortcuts…", Keys.F1, delegate { ShowHelp(); }));
+        help.DropDownItems.Add(Item("&Keyboard Shortcuts…", Keys.F1, delegate { ShowShortcuts(); }));
         help.DropDownItems.Add(new ToolStripSeparator());
-        help.DropDownItems.Add(Item("&About", Keys.None, delegate { About(); }));
+        help.DropDownItems.Add(Item("&About", Keys.None, delegate { ShowAbout(); }));
 
         var menu = new MenuStrip();
         menu.Items.AddRange(new ToolStripItem[] { file, edit, view, tools, game, help });

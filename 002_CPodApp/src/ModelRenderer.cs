@@ -210,6 +210,9 @@ public sealed class ModelRenderer
 
         // Fit the largest extent to roughly 76% of the shorter view dimension so angled poses do not clip.
         double scale = Math.Min(width, height) * 0.38 / (size / 2.0);
+        // Yaw and pitch come in degrees.
+        yaw *= Math.PI / 180;
+        pitch *= Math.PI / 180;
         double cosY = Math.Cos(yaw), sinY = Math.Sin(yaw), cosP = Math.Cos(pitch), sinP = Math.Sin(pitch);
 
         for (int i = 0; i < model.Vertices.Count; i++)

@@ -12,14 +12,4 @@ namespace CPod.App
         Flat,
         Textured,
     }
-
-    /// <summary>
-    /// Target directory for the Windows shell shortcut entry point.
-    /// </summary>
-    public enum ShortcutTarget : int
-    {
-        Desktop,
-        SendTo,
-        StartMenuPrograms,
-    }
 }
