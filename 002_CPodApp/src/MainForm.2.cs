@@ -252,7 +252,7 @@ public sealed partial class MainForm : Form
                         menu.Items.Add(Item("Convert to Small Tires Format [&ST]", Keys.None, (_, _) => ConvertTires(true, entry)));
                     }
                     menu.Items.Add(new ToolStripSeparator());
-                    foreach (RaceType type in new[] { RaceType.Sprint, RaceType.Elimination, RaceType.Knockout, RaceType.Circuit })
+                    foreach (RaceType type in new[] { RaceType.Drag, RaceType.Circuit, RaceType.Rally, RaceType.Rumble })
                     {
                         if (type == sit.RaceType)
                         {

@@ -433,7 +433,7 @@ public sealed partial class MainForm : Form
 			List<TextureLookup> lookups = new();
 			if (names.Count > 0)
 			{
-				Dictionary<string, Surface> found = EnsureTextureLibrary().ResolveAll(names, ref lookups, TextureLibrary.TrackArtFolders, false);
+				Dictionary<string, Surface> found = EnsureTextureLibrary().ResolveAll(names, out lookups, TextureLibrary.TrackArtFolders, false);
 				parts.AddRange(names.Where(found.ContainsKey).Select(n => found[n]));
 			}
 
@@ -574,7 +574,7 @@ public sealed partial class MainForm : Form
 		System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
 		string? qualityWarning = null;
 		// BMPs decode through BmpCodec so its quality warning can be shown.
-		Surface surface = BmpCodec.Recognizes(bytes)
+		Surface surface = BmpCodec.IsBmp(bytes)
 			? BmpCodec.Decode(bytes, out qualityWarning)
 			: codec.Decode(bytes);
 

@@ -442,7 +442,7 @@ public sealed partial class MainForm : Form
     /// Says how many of the model's textures came from other pods than this one.
     private void UpdateDependencyNote()
     {
-        var borrowed = _textureDetails.Count(d => d.Origin == TextureOrigin.FromLibrary);
+        var borrowed = _textureDetails.Count(d => d.Origin == TextureOrigin.OtherPod);
         // With no borrowed textures, or an archive with no file path, the note is empty.
         if (borrowed == 0 || _archive?.FilePath is not { } path)
         {
@@ -458,7 +458,7 @@ public sealed partial class MainForm : Form
 
     /// Textures for the model, resolved through the texture library.
     private Dictionary<string, Surface> LoadModelTextures(BinModel model)
-        => EnsureTextureLibrary().ResolveAll(model.TextureNames, ref _textureDetails);
+        => EnsureTextureLibrary().ResolveAll(model.TextureNames, out _textureDetails);
 
     /// The texture library for the open archive, built once and kept until the archive or the game changes: fallback pods
     /// are installed files, slow to re-walk, and the library's own caches are what lets the next model's textures resolve fast.

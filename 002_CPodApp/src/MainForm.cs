@@ -338,8 +338,8 @@ public sealed partial class MainForm : Form
                 // The entry is captured when the menu opens. A conversion picked later acts on
                 // that entry even if the selection changes while the submenu is open.
                 var target = first;
-                foreach (var type in new[] { Formats.Tracks.RaceType.Circuit1, Formats.Tracks.RaceType.Circuit2,
-                                             Formats.Tracks.RaceType.Circuit3, Formats.Tracks.RaceType.Sprint })
+                foreach (var type in new[] { Formats.Tracks.RaceType.Drag, Formats.Tracks.RaceType.Circuit,
+                                             Formats.Tracks.RaceType.Rally, Formats.Tracks.RaceType.Rumble })
                     if (type != sit.RaceType)
                     {
                         // Each item needs its own copy of the race type, so every item converts to

@@ -27,7 +27,7 @@ public sealed class ModelRenderer
         EnsureBuffers(width, height, model.Vertices.Count, model.Faces.Count);
         PrepareTextures(textures);
 
-        var output = new Surface(width, height, SurfaceFormat.RawBgr24, _pixels, null);
+        var output = new Surface(width, height, SurfaceFormat.Bgr24, _pixels, null);
         for (int i = 0; i < width * height * 3; i += 3)
         {
             _pixels[i] = 28;

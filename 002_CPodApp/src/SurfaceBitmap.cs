@@ -15,11 +15,11 @@ public static class SurfaceBitmap
 
     public static unsafe Bitmap ToBitmap(Surface surface)
     {
-        // Indexed surfaces are expanded to BGR first, so only Bgrx32 and Bgr24 layouts reach the
+        // Indexed surfaces are expanded to BGR first, so only Bgra32 and Bgr24 layouts reach the
         // pixel copy below.
         var normalized = surface.Format is SurfaceFormat.Indexed8 ? surface.ToBgr24() : surface;
-        // GDI+ reads the fourth byte of each Bgrx32 pixel as alpha.
-        var format = normalized.Format is SurfaceFormat.Bgrx32
+        // GDI+ reads the fourth byte of each Bgra32 pixel as alpha.
+        var format = normalized.Format is SurfaceFormat.Bgra32
             ? PixelFormat.Format32bppArgb
             : PackedBgr24;
         var bitmap = new Bitmap(normalized.Width, normalized.Height, format);

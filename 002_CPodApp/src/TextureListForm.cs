@@ -131,7 +131,7 @@ public sealed class TextureListForm : Form
             // FirstOrDefault yields null when nothing matches; the pattern also rejects a lookup
             // with an empty name.
             var checkedOk = lookup is { Name.Length: > 0 };
-            var origin = checkedOk ? lookup!.Origin : TextureOrigin.Unresolved;
+            var origin = checkedOk ? lookup!.Origin : TextureOrigin.Missing;
 
             var describe = !checkedOk
                 ? "not checked (renamed since the model was opened)"
@@ -163,7 +163,7 @@ public sealed class TextureListForm : Form
                 string.Equals(l.Name, reference.Name, StringComparison.OrdinalIgnoreCase));
             if (lookup is not { Name.Length: > 0 }) continue;
             // A texture from another pod counts as foreign and is never also counted as missing.
-            if (lookup.Origin == TextureOrigin.FromPod) foreign++;
+            if (lookup.Origin == TextureOrigin.OtherPod) foreign++;
             else if (!lookup.Found) missing++;
         }
 
@@ -180,8 +180,8 @@ public sealed class TextureListForm : Form
 
     private Color OriginColor(TextureOrigin origin) => origin switch
     {
-        TextureOrigin.FromPod => _dark ? Color.FromArgb(240, 190, 90) : Color.FromArgb(150, 95, 0),
-        TextureOrigin.Unresolved => _dark ? Color.FromArgb(255, 130, 120) : Color.FromArgb(170, 30, 20),
+        TextureOrigin.OtherPod => _dark ? Color.FromArgb(240, 190, 90) : Color.FromArgb(150, 95, 0),
+        TextureOrigin.Missing => _dark ? Color.FromArgb(255, 130, 120) : Color.FromArgb(170, 30, 20),
         _ => _dark ? Color.Gainsboro : SystemColors.WindowText,
     };
 
