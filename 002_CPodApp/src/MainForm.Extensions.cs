@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using CPod.Formats.Imaging;
+using CPod.Formats.Models;
 using CPod.Formats.Pod;
 using CPod.Formats.Tracks;
 
@@ -11,6 +12,213 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Rewrite a track's race-type label between big-tires and small-tires format.
     /// </summary>
+    /// <summary>Sets a track's race type in its situation file, as <see cref="ConvertTires"/> does
+    /// its tires.</summary>
+    private void ConvertRaceType(RaceType type, PodEntry? target = null)
+    {
+        var entry = target ?? SelectedEntries().FirstOrDefault();
+        if (entry is null || _archive is null) return;
+        try
+        {
+            var sit = SitFile.Parse(_archive.Read(entry));
+            // False means the parser found no race-type line.
+            if (!sit.SetRaceType(type))
+            {
+                MessageBox.Show(this, entry.Path + " has no race-type line, so it isn't a track.",
+                    "Convert race type", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            _archive.Replace(entry, sit.ToBytes());
+            UpdatePreview();
+            RefreshList();
+            SetStatus($"{entry.Path}: race type {type} — not yet saved");
+        }
+        catch (Exception ex)
+        {
+            Error("Could not convert race type", ex);
+        }
+    }
+
+    /// <summary>The selected track's version record against its files, one line for the text
+    /// preview.</summary>
+    private string VersionSummary(PodEntry entry)
+    {
+        var report = TrackVersionCheck.Inspect(_archive!).FirstOrDefault(r => r.TrackPath == entry.Path);
+        if (report is null) return "  Version record: unreadable";
+        if (!report.HasRecord) return "  Version record: none (taken as legacy)";
+        return report.Agrees
+            ? $"  Version record: {report.RecordPath} agrees with the track's files"
+            : $"  Version record: {report.RecordPath} — " + string.Join("; ", report.Findings.Select(f => f.Detail));
+    }
+
+    /// <summary>Reports the selected track's version findings and offers to correct the record.</summary>
+    private void CheckVersionRecord()
+    {
+        var entry = SelectedEntries().FirstOrDefault();
+        if (entry is null || _archive is null) return;
+        try
+        {
+            var report = TrackVersionCheck.Inspect(_archive).FirstOrDefault(r => r.TrackPath == entry.Path);
+            var summary = VersionSummary(entry).Trim();
+            if (report is null || !report.HasRecord || report.Agrees)
+            {
+                MessageBox.Show(this, summary, "Check version record", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (MessageBox.Show(this, summary + "\n\nCorrect the record to match the track's files?",
+                    "Check version record", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            var record = _archive.Find(report.RecordPath!)!;
+            var (bytes, changed) = TrackVersionCheck.Reconcile(TrackVersion.Parse(_archive.Read(record)), report);
+            _archive.Replace(record, bytes);
+            UpdatePreview();
+            RefreshList();
+            SetStatus(changed.Count == 0
+                ? $"{report.RecordPath}: nothing the record can correct"
+                : $"{report.RecordPath}: {string.Join(", ", changed)} — not yet saved");
+        }
+        catch (Exception ex)
+        {
+            Error("Could not check the version record", ex);
+        }
+    }
+
+    /// <summary>Shows the preview's image at full size in the image viewer.</summary>
+    private void ShowEnlarged()
+    {
+        if (_enlarge is null) return;
+        try
+        {
+            using var viewer = new ImageViewerForm(SelectedEntries().FirstOrDefault()?.Path ?? "Preview", _enlarge(), _settings.DarkMode);
+            viewer.ShowDialog(this);
+        }
+        catch (Exception ex) { Error("Cannot enlarge the preview", ex); }
+    }
+
+    private void EnlargePreview() => ShowEnlarged();
+
+    /// <summary>The preview's menu, shared with the model view: what its hints name, and the
+    /// selection's image actions. Only the items that apply are shown.</summary>
+    private ContextMenuStrip BuildPreviewContextMenu()
+    {
+        var menu = new ContextMenuStrip();
+        var enlarge = Item("&Enlarge", Keys.None, delegate { ShowEnlarged(); });
+        var saveImage = Item("Save &Image As…", Keys.None, delegate { SaveSelectionAsImage(); });
+        var saveRaw = Item("Save as &RAW + ACT…", Keys.None, delegate { SaveSelectionAsRaw(); });
+        var textures = Item("&Textures…", Keys.None, delegate { ShowTextureList(); });
+        var parts = Item("Cockpit &Parts…", Keys.None, delegate { ShowCockpitParts(); });
+        menu.Items.AddRange(new ToolStripItem[] { enlarge, saveImage, saveRaw, textures, parts });
+        menu.Opening += (_, e) =>
+        {
+            var entry = SelectedEntries().FirstOrDefault();
+            var extension = Path.GetExtension(entry?.Path ?? "").ToLowerInvariant();
+            bool image = _model is null && _enlarge is not null;
+            enlarge.Available = saveImage.Available = image;
+            saveRaw.Available = image && extension is ".bmp" or ".png" or ".tga" && !IsHeightMapEntry(entry!);
+            textures.Available = _model is not null && _cockpit is null && extension == ".bin" && !IsKeyframeControl(entry!);
+            parts.Available = _cockpit is not null;
+            e.Cancel = !menu.Items.Cast<ToolStripItem>().Any(i => i.Available);
+        };
+        return menu;
+    }
+
+    /// <summary>Opens Batch Convert for the open pod and its selection.</summary>
+    private void BatchConvert()
+    {
+        if (_archive is null) return;
+        using var dialog = new BatchConvertForm(_archive, SelectedEntries().ToList(), _settings);
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>Converts the selected image to a RAW texture and its ACT palette, to the default
+    /// palette when one is set, and saves both.</summary>
+    private void SaveSelectionAsRaw()
+    {
+        var entry = SelectedEntries().FirstOrDefault();
+        if (entry is null || _archive is null) return;
+        try
+        {
+            var target = _settings.DefaultActPath is { } act && File.Exists(act) ? ActPalette.Load(act) : null;
+            var conversion = TextureConverter.ToRawAct(DecodeEntryToSurface(entry), target);
+            using var dialog = new SaveFileDialog
+            {
+                Filter = "RAW texture and palette (*.raw)|*.raw",
+                FileName = Path.ChangeExtension(Path.GetFileName(entry.Path), ".raw"),
+                InitialDirectory = _settings.LastExtractDirectory ?? "",
+            };
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            File.WriteAllBytes(dialog.FileName, conversion.Raw);
+            conversion.Palette.Save(Path.ChangeExtension(dialog.FileName, ".act"));
+            SetStatus($"Saved {Path.GetFileName(dialog.FileName)} and its .act ({conversion.Strategy})" +
+                      (conversion.Validation.HasWarnings ? " — " + string.Join("; ", conversion.Validation.Warnings) : ""));
+        }
+        catch (Exception ex) { Error("Could not save as RAW + ACT", ex); }
+    }
+
+    /// <summary>The selected model's textures; renames made there replace the entry.</summary>
+    private void ShowTextureList()
+    {
+        var entry = SelectedEntries().FirstOrDefault();
+        if (entry is null || _archive is null) return;
+        try
+        {
+            var bytes = _archive.Read(entry);
+            EnsureTextureLibrary().ResolveAll(BinModel.Parse(bytes).TextureNames, out var lookups);
+            using var dialog = new TextureListForm(entry.Path, bytes, lookups, _settings.DarkMode);
+            dialog.ShowDialog(this);
+            if (dialog.EditedBytes is null) return;
+            _archive.Replace(entry, dialog.EditedBytes);
+            UpdatePreview();
+            RefreshList();
+            SetStatus($"{entry.Path}: {dialog.RenamedCount} texture reference(s) renamed — not yet saved");
+        }
+        catch (Exception ex) { Error("Could not list the textures", ex); }
+    }
+
+    /// <summary>A control model with no faces of its own and a keyframe cycle, the test
+    /// LoadKeyframeSequence applies.</summary>
+    private bool IsKeyframeControl(PodEntry entry)
+    {
+        try
+        {
+            var model = BinModel.Parse(_archive!.Read(entry));
+            return model.Faces.Count == 0 && model.Keyframe is not null;
+        }
+        catch { return false; }
+    }
+
+    /// <summary>The frames of the selected keyframe control, each resolved as the game would.</summary>
+    private void ShowFrameList()
+    {
+        var entry = SelectedEntries().FirstOrDefault();
+        if (entry is null || _archive is null) return;
+        try
+        {
+            if (BinModel.Parse(_archive.Read(entry)).Keyframe is not { } animation) return;
+            var library = EnsureTextureLibrary();
+            var frames = new List<FrameEntry>();
+            foreach (var name in animation.Frames)
+            {
+                var frame = new FrameEntry(frames.Count + 1, name, null, 0, 0, 0, 0);
+                // A frame that cannot be read or parsed is listed as not found.
+                try
+                {
+                    if (library.ReadModel(name) is var (data, source))
+                    {
+                        var model = BinModel.Parse(data);
+                        frame = frame with { Source = source, Vertices = model.Vertices.Count, Faces = model.Faces.Count,
+                                             Textures = model.TextureNames.Count, Bytes = data.Length };
+                    }
+                }
+                catch (Exception) { }
+                frames.Add(frame);
+            }
+            using var dialog = new FrameListForm(entry.Path, animation, frames, _settings.DarkMode);
+            dialog.ShowDialog(this);
+        }
+        catch (Exception ex) { Error("Could not list the frames", ex); }
+    }
+
     private void ConvertTires(bool small, PodEntry? target = null)
     {
         var entry = target ?? SelectedEntries().FirstOrDefault();
