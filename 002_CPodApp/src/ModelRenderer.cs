@@ -27,7 +27,7 @@ public sealed class ModelRenderer
         EnsureBuffers(width, height, model.Vertices.Count, model.Faces.Count);
         PrepareTextures(textures);
 
-        var output = new Surface(width, height, SurfaceFormat.RawBgr24, _pixels, null);
+        var output = new Surface(width, height, SurfaceFormat.Bgr24, _pixels, null);
         for (int i = 0; i < width * height * 3; i += 3)
         {
             _pixels[i] = 28;
@@ -210,6 +210,9 @@ public sealed class ModelRenderer
 
         // Fit the largest extent to roughly 76% of the shorter view dimension so angled poses do not clip.
         double scale = Math.Min(width, height) * 0.38 / (size / 2.0);
+        // Yaw and pitch come in degrees.
+        yaw *= Math.PI / 180;
+        pitch *= Math.PI / 180;
         double cosY = Math.Cos(yaw), sinY = Math.Sin(yaw), cosP = Math.Cos(pitch), sinP = Math.Sin(pitch);
 
         for (int i = 0; i < model.Vertices.Count; i++)
