@@ -2,6 +2,7 @@ using System.Text;
 using CPod.Formats.Naming;
 using CPod.Formats.Pod;
 using CPod.Formats.Tracks;
+using Hjg.Pngcs;
 using Xunit;
 
 namespace CPod.Tests;
@@ -93,6 +94,12 @@ public class TracksTests
         Assert.Null(HeightMap.TryFromRaw(@"ART\HILL.RAW", raw));
         Assert.Null(HeightMap.TryFromRaw(@"DATA\TEX.RAW", new byte[64 * 64]));
         Assert.Throws<InvalidDataException>(() => HeightMap.FromPng(raw));
+        var grey8 = new MemoryStream();
+        var writer = new PngWriter(grey8, new ImageInfo(2, 2, 8, false, true, false));
+        writer.WriteRowInt([0, 0], 0);
+        writer.WriteRowInt([0, 0], 1);
+        writer.End();
+        Assert.Throws<InvalidDataException>(() => HeightMap.FromPng(grey8.ToArray()));
     }
 
     [Fact]
