@@ -90,7 +90,7 @@ public sealed partial class MainForm : Form
 
     private System.Media.SoundPlayer _soundPlayer;
     private MemoryStream _soundStream;
-    private (string Path, DecodedAudio Audio)? _decoded;
+    private (string Key, DecodedAudio Audio)? _decoded;
     private readonly object _decodedLock = new();
     private Func<Surface> _enlarge;
 
