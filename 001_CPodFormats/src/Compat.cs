@@ -78,3 +78,22 @@ namespace System
         }
     }
 }
+
+namespace System
+{
+    internal static class ArrayCompat
+    {
+        extension(Array)
+        {
+            /// <summary>The largest number of elements an array may hold.</summary>
+            public static int MaxLength => 0x7FFFFFC7;
+
+            public static void Fill<T>(T[] array, T value)
+            {
+                for (int i = 0; i < array.Length; i++) array[i] = value;
+            }
+
+            public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        }
+    }
+}

@@ -1,5 +1,11 @@
 namespace CPod.Formats.Imaging;
 
+/// <summary>The formats a batch can write.</summary>
+public enum BatchOutput { Png, Bmp, Tga, RawAct }
+
+/// <summary>What became of one source and output.</summary>
+public enum BatchStatus { Converted, Skipped, Exists, Failed, Unsupported }
+
 public sealed record BatchSource(string Name, Func<byte[]> Read);
 
 public sealed record BatchItem(

@@ -172,3 +172,14 @@ public sealed class PaletteMatcher
         }
     }
 }
+
+/// <summary>How the distance between two colours is measured.</summary>
+public enum ColorMetric
+{
+    /// <summary>Plain squared RGB distance.</summary>
+    Euclidean,
+    /// <summary>Channels weighted by their share of luminance.</summary>
+    WeightedLuma,
+    /// <summary>The "redmean" approximation of perceived difference.</summary>
+    Redmean,
+}

@@ -54,7 +54,7 @@ public static class TextureConverter
 
         // Build the palette with the reserved block attached directly.
         ActPalette generated = WuQuantizer.BuildPalette(surface,
-            generatedReservedStart, reservedCount: generatedReservedStart);
+            generatedReservedStart, reservedStart: generatedReservedStart);
         // The result keeps the matcher's distinct-colour count and only relabels the strategy.
         return ToRawAct(surface, new PaletteMatcher(generated, metric), dither)
             with { Strategy = PaletteStrategy.Quantized };
@@ -168,3 +168,31 @@ public static class TextureConverter
         static int Clamp8(int v) => v < 0 ? 0 : v > 255 ? 255 : v;
     }
 }
+
+/// <summary>How a conversion arrived at its palette.</summary>
+public enum PaletteStrategy
+{
+    /// <summary>Indexed input kept its own palette and indices.</summary>
+    PassThrough,
+    /// <summary>Indexed input remapped onto a target palette through a table.</summary>
+    Translated,
+    /// <summary>True-colour input matched pixel by pixel to a target palette.</summary>
+    Matched,
+    /// <summary>True-colour input matched to a palette generated from it.</summary>
+    Quantized,
+}
+
+/// <summary>
+/// The result of <see cref="TextureConverter.ToRawAct(Surface, ActPalette?, ColorMetric, bool, int)"/>:
+/// the <c>.raw</c> bytes, their palette, and how they were made.
+/// </summary>
+/// <param name="ColorsMatched">Colours that had to be matched: the surface's new distinct colours
+/// when matched, the reserved start when translated, 0 when passed through.</param>
+public sealed record TextureConversion(
+    byte[] Raw,
+    ActPalette Palette,
+    int Width,
+    int Height,
+    PaletteStrategy Strategy,
+    int ColorsMatched,
+    TextureValidation Validation);
