@@ -27,8 +27,6 @@ public sealed class Surface
     /// </summary>
     public Surface(int width, int height, SurfaceFormat format, byte[] pixels, ActPalette? palette = null)
     {
-        if (width < 0 || height < 0)
-            throw new ArgumentOutOfRangeException(nameof(width), $"Invalid surface size {width}x{height}.");
         if (pixels.Length < (long)width * height * BytesPerPixel(format))
             throw new ArgumentException($"{pixels.Length:N0} bytes is too few for {width}x{height} {format}.", nameof(pixels));
         (Width, Height, Format, Pixels, Palette) = (width, height, format, pixels, palette);
