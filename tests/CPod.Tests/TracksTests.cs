@@ -1,4 +1,5 @@
 using System.Text;
+using CPod.Formats.Ini;
 using CPod.Formats.Naming;
 using CPod.Formats.Pod;
 using CPod.Formats.Tracks;
@@ -124,5 +125,19 @@ public class TracksTests
         Assert.Equal(["hdTextures=0"], changed);
         a.Replace(record, bytes);
         Assert.True(Assert.Single(TrackVersionCheck.Inspect(a)).Agrees);
+    }
+
+    [Fact]
+    public void InstallAnalysisCountsTracksTrucksAndOverrides()
+    {
+        using var dir = new TempDir();
+        using (var a = Pod((@"WORLD\MUDPIT.SIT", Sit), (@"TRUCK\BIGFOOT.TRK", "truckName\r\nBigfoot\r\n"))) a.Save(dir.File("A.POD"));
+        using (var b = Pod((@"WORLD\MUDPIT.SIX", Sit), (@"TRUCK\BIGFOOT.TRK", "truckName\r\nBigfoot 2\r\n"))) b.Save(dir.File("B.POD"));
+        File.WriteAllText(dir.File("POD.INI"), "3\r\nA.POD\r\nB.POD\r\nGONE.POD");
+
+        PodIniReport report = PodIniAnalysis.Run(PodIni.Load(dir.File("POD.INI")), dir.Path);
+        Assert.Equal((2, 2, 1), (report.Tracks, report.Trucks, report.MissingPods));
+        Override shadowed = Assert.Single(report.Overrides);
+        Assert.Equal((@"TRUCK\BIGFOOT.TRK", "A.POD", "B.POD"), (shadowed.Path, shadowed.WinningPod, shadowed.ShadowedBy.Single()));
     }
 }
