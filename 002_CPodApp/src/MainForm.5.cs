@@ -202,7 +202,7 @@ namespace CPod.App
     public void CaptureTo( string path )
     {
       using var bitmap = new Bitmap( Width, Height );
-      DrawToBitmap( bitmap, new Rectangle( 0, 0, Width, Height ) );
+      DrawWindow( this, bitmap );
 
       // The model view's last frame is captured separately and laid over its place.
       if ( _gl.Visible && _gl.Available )
@@ -252,7 +252,7 @@ namespace CPod.App
         dialog.Shown += ( _, _ ) =>
         {
           using var bitmap = new Bitmap( dialog.Width, dialog.Height );
-          dialog.DrawToBitmap( bitmap, new Rectangle( 0, 0, dialog.Width, dialog.Height ) );
+          DrawWindow( dialog, bitmap );
           Directory.CreateDirectory( System.IO.Path.GetDirectoryName( System.IO.Path.GetFullPath( path ) )! );
           bitmap.Save( path, System.Drawing.Imaging.ImageFormat.Png );
           // Closing ends the modal loop, so ShowDialog below returns and the finally block runs.
@@ -261,6 +261,21 @@ namespace CPod.App
         dialog.ShowDialog( this );
       }
       finally { dialog?.Dispose(); }
+    }
+
+    /// <summary>Draws a window into the bitmap.</summary>
+    /// <remarks>Mono's DrawToBitmap paints the window alone, without its controls, so there the
+    /// window is copied from the screen once it has painted.</remarks>
+    private static void DrawWindow( Form window, Bitmap bitmap )
+    {
+      if ( Type.GetType( "Mono.Runtime" ) is null )
+      {
+        window.DrawToBitmap( bitmap, new Rectangle( 0, 0, window.Width, window.Height ) );
+        return;
+      }
+      window.Refresh();
+      using var graphics = Graphics.FromImage( bitmap );
+      graphics.CopyFromScreen( window.PointToScreen( Point.Empty ), Point.Empty, window.ClientSize );
     }
 
     /// <summary>Disposes the open archive and closes the window.</summary>
