@@ -1,0 +1,163 @@
+using System.Drawing;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using CPod.Formats.Pod;
+using Xunit;
+
+namespace CPod.Tests;
+
+/// <summary>The main window's jobs, through its menus as a user reaches them.</summary>
+[Collection("App")]
+public class AppTests
+{
+    private static string MakePod(TempDir dir, params (string Path, byte[] Bytes)[] entries)
+    {
+        string pod = dir.File("test.pod");
+        using var a = PodArchive.Create();
+        foreach (var (path, bytes) in entries) a.Add(path, bytes);
+        a.Save(pod);
+        return pod;
+    }
+
+    private static byte[] Ascii(string text) => Encoding.ASCII.GetBytes(text);
+
+    private static string[] Paths(string pod)
+    {
+        using var a = PodArchive.Open(pod);
+        return a.Entries.Select(e => e.Path).ToArray();
+    }
+
+    /// <summary>A cube of eight vertices and six four-cornered faces: VLIST, FACETs, EOL.</summary>
+    internal static byte[] Cube()
+    {
+        var ints = new List<int> { 2, 0, 8 };
+        for (int i = 0; i < 8; i++) ints.AddRange(new[] { (i & 4) != 0 ? 1000 : -1000, (i & 2) != 0 ? 1000 : -1000, (i & 1) != 0 ? 1000 : -1000 });
+        foreach (var f in new[] { new[] { 0, 1, 3, 2 }, new[] { 4, 6, 7, 5 }, new[] { 0, 4, 5, 1 }, new[] { 2, 3, 7, 6 }, new[] { 0, 2, 6, 4 }, new[] { 1, 5, 7, 3 } })
+            ints.AddRange(new[] { 5, 4, 0, 0, 0, 0 }.Concat(f));
+        ints.Add(0);
+        return ints.SelectMany(BitConverter.GetBytes).ToArray();
+    }
+
+    private static int ListCount(AppHost app) => app.Run(() => app.Control<ListView>(l => l.VirtualMode).VirtualListSize);
+
+    [Fact]
+    public void OpensThePodGivenAtStartAndSavesEdits()
+    {
+        using var dir = new TempDir();
+        string pod = MakePod(dir, ("A.TXT", Ascii("a")), ("B.TXT", Ascii("b")), ("C.TXT", Ascii("c")));
+        using var app = new AppHost(pod);
+        Assert.Equal(3, ListCount(app));
+        Assert.StartsWith("Opened test.pod", app.Status);
+
+        app.Run(() => app.Form.SelectEntryByPath("A.TXT"));
+        var prompt = app.Open<Form>(() => app.Click("Edit", "Rename"), f => f.Text == "Rename entry");
+        app.Run(() =>
+        {
+            AppHost.Controls<TextBox>(prompt).Single().Text = @"DATA\Z.TXT";
+            AppHost.Controls<Button>(prompt).First(b => b.Text == "OK").PerformClick();
+        });
+        app.Finish();
+        app.Click("Edit", "Move Down");
+        app.Run(() => app.Form.SelectEntryByPath("C.TXT"));
+        app.Answer(() => app.Click("Edit", "Delete"), "Yes");
+        app.Click("File", "Save");
+        app.WaitUntil(() => app.Status.Contains("done"));
+
+        Assert.Equal(new[] { "B.TXT", @"DATA\Z.TXT" }, Paths(pod));
+    }
+
+    [Fact]
+    public void ReopenDiscardsEditsAndSaveListWritesTheList()
+    {
+        using var dir = new TempDir();
+        string pod = MakePod(dir, ("A.TXT", Ascii("a")), (@"DATA\B.TXT", Ascii("b")));
+        using var app = new AppHost(pod);
+        app.Run(() => app.Form.SelectEntryByPath("A.TXT"));
+        app.Answer(() => app.Click("Edit", "Delete"), "Yes");
+        Assert.Equal(1, ListCount(app));
+
+        app.Click("File", "Reopen");
+        Assert.Equal(2, ListCount(app));
+        Assert.EndsWith("test.pod", app.Run(() => app.Form.Text));
+
+        app.ChooseFile(() => app.Click("File", "Save List As"), dir.File("out.lst"));
+        Assert.Equal(new[] { "A.TXT", @"DATA\B.TXT" }, LstFile.Load(dir.File("out.lst")).Paths);
+    }
+
+    [Fact]
+    public void AddsFilesAndExtractsAll()
+    {
+        using var dir = new TempDir();
+        string pod = MakePod(dir, (@"DATA\A.TXT", Ascii("a")));
+        File.WriteAllText(dir.File("NEW.TXT"), "new");
+        using var app = new AppHost(pod);
+
+        app.ChooseFile(() => app.Click("Edit", "Add Files"), dir.File("NEW.TXT"));
+        Assert.Equal(2, ListCount(app));
+        Assert.Contains("*", app.Run(() => app.Form.Text));
+
+        var options = app.Open<Form>(() => app.Click("Edit", "Extract All"), f => f.Text == "Extract All");
+        app.Run(() =>
+        {
+            AppHost.Controls<TextBox>(options).First().Text = dir.File("out");
+            AppHost.Controls<Button>(options).First(b => b.Text == "Extract").PerformClick();
+        });
+        app.Finish();
+        var report = app.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"));
+        app.Run(() => AppHost.Controls<Button>(report).First().PerformClick());
+        Assert.Equal("a", File.ReadAllText(Path.Combine(dir.Path, "out", "DATA", "A.TXT")));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(dir.Path, "out", "NEW.TXT")));
+    }
+
+    [Fact]
+    public void ModelViewTurnsByDragAndKeys()
+    {
+        using var dir = new TempDir();
+        using var app = new AppHost(MakePod(dir, (@"MODELS\CUBE.BIN", Cube()), ("A.TXT", Ascii("a"))));
+        var view = app.Run(() => app.Control<PictureBox>());
+        string Capacity() => app.Run(() => app.Form.Controls.OfType<StatusStrip>().Single().Items[1].Text);
+        byte[] Frame() => app.Run(() =>
+        {
+            using var copy = new Bitmap(view.Image!);
+            using var stream = new MemoryStream();
+            copy.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+            return stream.ToArray();
+        });
+        void Raise(Control target, string name, EventArgs e) => app.Run(() =>
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, new object[] { e }));
+        KeyEventArgs Key(Keys key)
+        {
+            var e = new KeyEventArgs(key);
+            Raise(app.Form, "OnKeyDown", e);
+            return e;
+        }
+
+        // With no model shown the keys stay with the list.
+        app.Run(() => app.Form.SelectEntryByPath("A.TXT"));
+        Assert.False(Key(Keys.Down).SuppressKeyPress);
+
+        app.Run(() => app.Form.SelectEntryByPath("CUBE"));
+        Assert.StartsWith("Textured", Capacity());
+        var start = Frame();
+        Raise(view, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 50, 50, 0));
+        Raise(view, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 90, 60, 0));
+        Raise(view, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 90, 60, 0));
+        var dragged = Frame();
+        Assert.NotEqual(start, dragged);
+
+        Assert.True(Key(Keys.W).SuppressKeyPress);
+        Assert.StartsWith("Wireframe", Capacity());
+        Key(Keys.F);
+        Assert.StartsWith("Flat", Capacity());
+        Key(Keys.V);
+        Assert.True(app.Run(() => app.Form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "&View")
+            .DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text.Contains("Vertices")).Checked));
+        Key(Keys.T);
+        Key(Keys.V);
+        // Home restores the starting angle: the first frame again.
+        Key(Keys.Left);
+        Key(Keys.Home);
+        Assert.Equal(start, Frame());
+    }
+}
