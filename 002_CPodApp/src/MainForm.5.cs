@@ -273,6 +273,8 @@ namespace CPod.App
         window.DrawToBitmap( bitmap, new Rectangle( 0, 0, window.Width, window.Height ) );
         return;
       }
+      // The window is mapped and painted by the X server's round trip, not at once.
+      for ( int i = 0; i < 10; i++ ) { Application.DoEvents(); System.Threading.Thread.Sleep( 30 ); }
       window.Refresh();
       using var graphics = Graphics.FromImage( bitmap );
       graphics.CopyFromScreen( window.PointToScreen( Point.Empty ), Point.Empty, window.ClientSize );
