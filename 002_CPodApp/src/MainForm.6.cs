@@ -112,6 +112,9 @@ public sealed partial class MainForm : Form
         // about 25 updates a second.
         var progress = new Progress<PodProgress>(p =>
         {
+            // A report still queued when a quick operation has already ended would overwrite its
+            // final status.
+            if (!_progress.Available) return;
             // Coalesce rapid reports; marshalling each one wastes more time than it saves on a 2 GB file.
             if ((DateTime.UtcNow - lastUpdate).TotalMilliseconds < 40) return;
             lastUpdate = DateTime.UtcNow;

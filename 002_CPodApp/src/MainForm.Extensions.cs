@@ -9,9 +9,6 @@ namespace CPod.App;
 
 public sealed partial class MainForm : Form
 {
-    /// <summary>
-    /// Rewrite a track's race-type label between big-tires and small-tires format.
-    /// </summary>
     /// <summary>Sets a track's race type in its situation file, as <see cref="ConvertTires"/> does
     /// its tires.</summary>
     private void ConvertRaceType(RaceType type, PodEntry? target = null)
@@ -219,6 +216,9 @@ public sealed partial class MainForm : Form
         catch (Exception ex) { Error("Could not list the frames", ex); }
     }
 
+    /// <summary>
+    /// Rewrite a track's race-type label between big-tires and small-tires format.
+    /// </summary>
     private void ConvertTires(bool small, PodEntry? target = null)
     {
         var entry = target ?? SelectedEntries().FirstOrDefault();

@@ -103,9 +103,10 @@ public class AppTests
             AppHost.Controls<TextBox>(options).First().Text = dir.File("out");
             AppHost.Controls<Button>(options).First(b => b.Text == "Extract").PerformClick();
         });
-        app.Finish();
+        // The report follows; a quick extraction may show it before the click's handler returns.
         var report = app.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"));
         app.Run(() => AppHost.Controls<Button>(report).First().PerformClick());
+        app.Finish();
         Assert.Equal("a", File.ReadAllText(Path.Combine(dir.Path, "out", "DATA", "A.TXT")));
         Assert.Equal("new", File.ReadAllText(Path.Combine(dir.Path, "out", "NEW.TXT")));
     }
