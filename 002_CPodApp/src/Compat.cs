@@ -29,11 +29,7 @@ namespace System
         extension(Array)
         {
             public static void Fill<T>(T[] array, T value, int startIndex, int count)
-            {
-                if ((uint)startIndex > (uint)array.Length || (uint)count > (uint)(array.Length - startIndex))
-                    throw new ArgumentOutOfRangeException(nameof(count));
-                array.AsSpan(startIndex, count).Fill(value);
-            }
+                => array.AsSpan(startIndex, count).Fill(value);
         }
     }
 }

@@ -268,7 +268,7 @@ namespace CPod.App
     /// window is copied from the screen once it has painted.</remarks>
     private static void DrawWindow( Form window, Bitmap bitmap )
     {
-      if ( Type.GetType( "Mono.Runtime" ) is null )
+      if ( !Program.OnMono )
       {
         window.DrawToBitmap( bitmap, new Rectangle( 0, 0, window.Width, window.Height ) );
         return;

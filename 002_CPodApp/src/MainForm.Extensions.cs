@@ -38,9 +38,13 @@ public sealed partial class MainForm : Form
 
     /// <summary>The selected track's version record against its files, one line for the text
     /// preview.</summary>
-    private string VersionSummary(PodEntry entry)
+    private string VersionSummary(PodEntry entry) => VersionSummary(VersionReport(entry));
+
+    private TrackVersionReport? VersionReport(PodEntry entry)
+        => TrackVersionCheck.Inspect(_archive!).FirstOrDefault(r => r.TrackPath == entry.Path);
+
+    private static string VersionSummary(TrackVersionReport? report)
     {
-        var report = TrackVersionCheck.Inspect(_archive!).FirstOrDefault(r => r.TrackPath == entry.Path);
         if (report is null) return "  Version record: unreadable";
         if (!report.HasRecord) return "  Version record: none (taken as legacy)";
         return report.Agrees
@@ -55,8 +59,8 @@ public sealed partial class MainForm : Form
         if (entry is null || _archive is null) return;
         try
         {
-            var report = TrackVersionCheck.Inspect(_archive).FirstOrDefault(r => r.TrackPath == entry.Path);
-            var summary = VersionSummary(entry).Trim();
+            var report = VersionReport(entry);
+            var summary = VersionSummary(report).Trim();
             if (report is null || !report.HasRecord || report.Agrees)
             {
                 MessageBox.Show(this, summary, "Check version record", MessageBoxButtons.OK, MessageBoxIcon.Information);

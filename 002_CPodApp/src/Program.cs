@@ -2,6 +2,9 @@ namespace CPod.App;
 
 internal static class Program
 {
+    /// <summary>Running under Mono, whose Windows Forms differs in what it draws.</summary>
+    internal static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
+
     [STAThread]
     private static void Main(string[] args)
     {

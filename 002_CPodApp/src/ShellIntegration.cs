@@ -34,8 +34,7 @@ public static class ShellIntegration
 
     /// <summary>The program to associate with .pod.</summary>
     public static string ExecutablePath =>
-        (typeof(ShellIntegration).Assembly.Location is { Length: > 0 } own ? own : null)
-        ?? throw new InvalidOperationException(
+        typeof(ShellIntegration).Assembly.Location is { Length: > 0 } own ? own : throw new InvalidOperationException(
             "Could not determine this program's own path, so a shortcut or file association " +
             "would point nowhere. Shell integration is unavailable in this environment.");
 

@@ -25,7 +25,7 @@ public static class SurfaceBitmap
         // Mono's PictureBox draws a 24-bit bitmap shown at its own size as nothing; there the
         // bitmap is 32-bit and the 24-bit rows are converted as they are unlocked.
         var bitmap = new Bitmap(normalized.Width, normalized.Height,
-            format == PackedBgr24 && Type.GetType("Mono.Runtime") is not null ? PixelFormat.Format32bppRgb : format);
+            format == PackedBgr24 && Program.OnMono ? PixelFormat.Format32bppRgb : format);
         var bounds = new Rectangle(0, 0, normalized.Width, normalized.Height);
         var data = bitmap.LockBits(bounds, ImageLockMode.WriteOnly, format);
         try

@@ -310,15 +310,13 @@ public sealed class GlModelControl : Control
         glPixelStorei(GL_UNPACK_ALIGNMENT, 1);
         foreach (var (name, surface) in _textures)
         {
-            var source = surface.Format == SurfaceFormat.Indexed8 ? surface.ToBgr24() : surface;
-            var pixels = source.Pixels;
-            int stride = source.PixelStride, count = source.Width * source.Height;
-            var rgb = new byte[count * 3];
-            for (int i = 0; i < count; i++)
+            var source = surface.ToBgr24();
+            var rgb = new byte[source.PixelCount * 3];
+            for (int i = 0; i < rgb.Length; i += 3)
             {
-                rgb[i * 3] = pixels[i * stride + 2];
-                rgb[i * 3 + 1] = pixels[i * stride + 1];
-                rgb[i * 3 + 2] = pixels[i * stride];
+                rgb[i] = source.Pixels[i + 2];
+                rgb[i + 1] = source.Pixels[i + 1];
+                rgb[i + 2] = source.Pixels[i];
             }
 
             var ids = new uint[1];
