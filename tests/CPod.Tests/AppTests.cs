@@ -11,15 +11,6 @@ namespace CPod.Tests;
 [Collection("App")]
 public class AppTests
 {
-    private static string MakePod(TempDir dir, params (string Path, byte[] Bytes)[] entries)
-    {
-        string pod = dir.File("test.pod");
-        using var a = PodArchive.Create();
-        foreach (var (path, bytes) in entries) a.Add(path, bytes);
-        a.Save(pod);
-        return pod;
-    }
-
     private static byte[] Ascii(string text) => Encoding.ASCII.GetBytes(text);
 
     private static string[] Paths(string pod)
@@ -29,7 +20,7 @@ public class AppTests
     }
 
     /// <summary>A cube of eight vertices and six four-cornered faces: VLIST, FACETs, EOL.</summary>
-    internal static byte[] Cube()
+    private static byte[] Cube()
     {
         var ints = new List<int> { 2, 0, 8 };
         for (int i = 0; i < 8; i++) ints.AddRange(new[] { (i & 4) != 0 ? 1000 : -1000, (i & 2) != 0 ? 1000 : -1000, (i & 1) != 0 ? 1000 : -1000 });
@@ -45,7 +36,7 @@ public class AppTests
     public void OpensThePodGivenAtStartAndSavesEdits()
     {
         using var dir = new TempDir();
-        string pod = MakePod(dir, ("A.TXT", Ascii("a")), ("B.TXT", Ascii("b")), ("C.TXT", Ascii("c")));
+        string pod = dir.Pod(("A.TXT", Ascii("a")), ("B.TXT", Ascii("b")), ("C.TXT", Ascii("c")));
         using var app = new AppHost(pod);
         Assert.Equal(3, ListCount(app));
         Assert.StartsWith("Opened test.pod", app.Status);
@@ -71,7 +62,7 @@ public class AppTests
     public void ReopenDiscardsEditsAndSaveListWritesTheList()
     {
         using var dir = new TempDir();
-        string pod = MakePod(dir, ("A.TXT", Ascii("a")), (@"DATA\B.TXT", Ascii("b")));
+        string pod = dir.Pod(("A.TXT", Ascii("a")), (@"DATA\B.TXT", Ascii("b")));
         using var app = new AppHost(pod);
         app.Run(() => app.Form.SelectEntryByPath("A.TXT"));
         app.Answer(() => app.Click("Edit", "Delete"), "Yes");
@@ -89,7 +80,7 @@ public class AppTests
     public void AddsFilesAndExtractsAll()
     {
         using var dir = new TempDir();
-        string pod = MakePod(dir, (@"DATA\A.TXT", Ascii("a")));
+        string pod = dir.Pod((@"DATA\A.TXT", Ascii("a")));
         File.WriteAllText(dir.File("NEW.TXT"), "new");
         using var app = new AppHost(pod);
 
@@ -115,7 +106,7 @@ public class AppTests
     public void ModelViewTurnsByDragAndKeys()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(MakePod(dir, (@"MODELS\CUBE.BIN", Cube()), ("A.TXT", Ascii("a"))));
+        using var app = new AppHost(dir.Pod((@"MODELS\CUBE.BIN", Cube()), ("A.TXT", Ascii("a"))));
         var view = app.Run(() => app.Control<PictureBox>());
         string Capacity() => app.Run(() => app.Form.Controls.OfType<StatusStrip>().Single().Items[1].Text);
         byte[] Frame() => app.Run(() =>

@@ -15,15 +15,6 @@ public class AppToolsTests
 {
     private const string Sit = "mudlvl\r\nRace Track Name\r\nMud Pit\r\nTrack Race Type\r\n2\r\n";
 
-    private static string MakePod(TempDir dir, params (string Path, byte[] Data)[] entries)
-    {
-        string pod = dir.File("test.pod");
-        using var a = PodArchive.Create();
-        foreach (var (path, data) in entries) a.Add(path, data);
-        a.Save(pod);
-        return pod;
-    }
-
     private static byte[] Text(string text) => Encoding.ASCII.GetBytes(text);
 
     /// <summary>An 8x8 picture in four colours.</summary>
@@ -79,7 +70,7 @@ public class AppToolsTests
     public void DoubleClickAndEnlargePreviewShowTheImage()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(MakePod(dir, (@"ART\GRASS.BMP", Bmp())));
+        using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp())));
         app.Run(() => app.Form.SelectEntryByPath("GRASS"));
 
         var onDoubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
@@ -95,7 +86,7 @@ public class AppToolsTests
     public void PreviewMenuOffersAndRunsTheSelectionsActions()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(MakePod(dir, (@"ART\GRASS.BMP", Bmp()), (@"MODELS\HUT.BIN", Model("WALL")),
+        using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp()), (@"MODELS\HUT.BIN", Model("WALL")),
             (@"TRUCK\CAB.CPT", Text("cab HUT.BIN\r\n"))));
         string[] Offered(string entry) => app.Run(() =>
         {
@@ -122,7 +113,7 @@ public class AppToolsTests
     public void BatchConvertWritesEveryFormatForTheSelection()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(MakePod(dir, (@"ART\GRASS.BMP", Bmp()), (@"ART\SKY.BMP", Bmp()), ("README.TXT", Text("x"))));
+        using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp()), (@"ART\SKY.BMP", Bmp()), ("README.TXT", Text("x"))));
         app.Run(() => app.Form.SelectEntryByPath("GRASS"));
         var form = app.Open<BatchConvertForm>(() => app.Click("Tools", "Batch"));
         string output = dir.File("out");
@@ -144,7 +135,7 @@ public class AppToolsTests
     public void SaveAsRawAndActWritesBothFiles()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(MakePod(dir, (@"ART\GRASS.BMP", Bmp())));
+        using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp())));
         app.Run(() => app.Form.SelectEntryByPath("GRASS"));
         app.ChooseFile(() => app.ClickList("Save as RAW"), dir.File("grass.raw"));
         app.WaitUntil(() => app.Status.StartsWith("Saved grass.raw"));
@@ -157,7 +148,7 @@ public class AppToolsTests
     public void TexturesRenamesAReferenceInAModel()
     {
         using var dir = new TempDir();
-        string pod = MakePod(dir, (@"MODELS\HUT.BIN", Model("WALL", "ROOF")));
+        string pod = dir.Pod((@"MODELS\HUT.BIN", Model("WALL", "ROOF")));
         using (var app = new AppHost(pod))
         {
             app.Run(() => app.Form.SelectEntryByPath("HUT"));
@@ -185,7 +176,7 @@ public class AppToolsTests
     public void AnimationFramesListsAKeyframeControlsFrames()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(MakePod(dir, (@"MODELS\WAVE.BIN", Keyframes("WAVE1.BIN", "WAVE2.BIN")), (@"MODELS\WAVE1.BIN", Model("WATER"))));
+        using var app = new AppHost(dir.Pod((@"MODELS\WAVE.BIN", Keyframes("WAVE1.BIN", "WAVE2.BIN")), (@"MODELS\WAVE1.BIN", Model("WATER"))));
         app.Run(() => app.Form.SelectEntryByPath("WAVE.BIN"));
         var frames = app.Open<FrameListForm>(() => app.ClickList("Animation"));
         var rows = app.Run(() => AppHost.Controls<ListView>(frames).Single().Items.Cast<ListViewItem>()
@@ -199,7 +190,7 @@ public class AppToolsTests
     public void ConvertRaceTypeRewritesTheSituationFile()
     {
         using var dir = new TempDir();
-        string pod = MakePod(dir, (@"WORLD\MUDPIT.SIT", Text(Sit)));
+        string pod = dir.Pod((@"WORLD\MUDPIT.SIT", Text(Sit)));
         using (var app = new AppHost(pod))
         {
             app.Run(() => app.Form.SelectEntryByPath("MUDPIT"));
@@ -215,7 +206,7 @@ public class AppToolsTests
     public void CheckVersionRecordReportsAndCorrectsTheRecord()
     {
         using var dir = new TempDir();
-        string pod = MakePod(dir, (@"WORLD\MUDPIT.SIT", Text(Sit)), (@"ART\MUD.RAW", Text("x")),
+        string pod = dir.Pod((@"WORLD\MUDPIT.SIT", Text(Sit)), (@"ART\MUD.RAW", Text("x")),
             (@"DATA\MUDPIT.TXV", Text("formatVersion=2\r\nlegacyFallback=1\r\nhdTextures=1\r\n")));
         using (var app = new AppHost(pod))
         {

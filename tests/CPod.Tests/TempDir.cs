@@ -9,6 +9,16 @@ public sealed class TempDir : IDisposable
 
     public string File(string name) => System.IO.Path.Combine(Path, name);
 
+    /// <summary>Saves a pod of these entries as test.pod here and returns its path.</summary>
+    public string Pod(params (string Path, byte[] Data)[] entries)
+    {
+        string pod = File("test.pod");
+        using var a = CPod.Formats.Pod.PodArchive.Create();
+        foreach (var (path, data) in entries) a.Add(path, data);
+        a.Save(pod);
+        return pod;
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
