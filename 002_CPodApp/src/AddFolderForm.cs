@@ -85,6 +85,8 @@ public sealed class AddFolderForm : Form
         {
             // a folder that isn't one of the nine — remembered, but start on the custom line
             _other.Text = lastFolder;
+            // Not yet in Controls, so the two radios don't uncheck each other by themselves.
+            _pick.Checked = false;
             _custom.Checked = true;
         }
 

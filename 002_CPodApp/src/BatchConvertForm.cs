@@ -64,10 +64,10 @@ public sealed class BatchConvertForm : Form
         _scopeSelected.Text = $"Selected entries ({_selected.Count})";
         _scopeSelected.Enabled = _selected.Count > 0;
         // A non-empty selection overrides the all-pod default; radio buttons in one container
-        // uncheck each other.
+        // uncheck each other, so each group has a panel of its own and is checked once in it.
+        var scope = Group(_scopeSelected, _scopeAll);
         if (_selected.Count > 0) _scopeSelected.Checked = true;
-        content.Controls.Add(_scopeSelected);
-        content.Controls.Add(_scopeAll);
+        content.Controls.Add(scope);
         content.Controls.Add(Hint("Entries that aren't images are skipped, not reported as failures — a pod is mostly models, tracks and sounds."));
 
         Header(content, "Emit");
@@ -87,9 +87,9 @@ public sealed class BatchConvertForm : Form
         _paletteDefault.Enabled = _settings.DefaultActPath is not null && File.Exists(_settings.DefaultActPath);
         // With no usable default palette, the own-palette choice is forced so RAW + ACT always has
         // a valid mode.
+        var palette = Group(_paletteDefault, _paletteOwn);
         if (!_paletteDefault.Enabled) _paletteOwn.Checked = true;
-        content.Controls.Add(_paletteDefault);
-        content.Controls.Add(_paletteOwn);
+        content.Controls.Add(palette);
         content.Controls.Add(Hint("Matching a fixed palette is what MTM2 art normally does, and it's faster across a batch: one match table serves every image."));
 
         Header(content, "Output folder");
@@ -146,6 +146,13 @@ public sealed class BatchConvertForm : Form
         ForeColor = SystemColors.GrayText,
         Margin = new Padding(0, 0, 0, 6),
     };
+
+    private static FlowLayoutPanel Group(params RadioButton[] radios)
+    {
+        var group = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = Padding.Empty };
+        group.Controls.AddRange(radios);
+        return group;
+    }
 
     private static void Header(TableLayoutPanel layout, string text)
     {

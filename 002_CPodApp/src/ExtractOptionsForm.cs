@@ -20,16 +20,17 @@ public sealed class ExtractOptionsForm : Form
     /// </summary>
     public PodArchive.ExtractLayout SelectedLayout => _flat.Checked ? PodArchive.ExtractLayout.Flat : PodArchive.ExtractLayout.PreserveDirectories;
     /// <summary>
-    /// When the option isn't offered, the checkbox is hidden but still ticked. Visibility is
-    /// therefore checked too, so the result is false.
+    /// When the option isn't offered, the checkbox is hidden but still ticked, so the result is
+    /// false. Its Visible can't tell: it is false for every control once the dialog has closed.
     /// </summary>
-    public bool WriteListFile => _writeList.Visible && _writeList.Checked;
+    public bool WriteListFile => _offerListFile && _writeList.Checked;
 
     private readonly RadioButton _preserve = new();
     private readonly RadioButton _flat = new();
     private readonly CheckBox _writeList = new();
     private readonly TextBox _folder = new();
     private readonly Label _hint = new();
+    private readonly bool _offerListFile;
 
     public ExtractOptionsForm(AppSettings settings, int entryCount, long totalBytes, string title = "Extract All", bool offerListFile = true)
     {
@@ -65,7 +66,7 @@ public sealed class ExtractOptionsForm : Form
 
         _writeList.Text = "Also write a .LST build list (lets you rebuild the pod after editing)";
         _writeList.Left = 14; _writeList.Top = 200; _writeList.Width = 520; _writeList.Checked = true;
-        _writeList.Visible = offerListFile;
+        _writeList.Visible = _offerListFile = offerListFile;
 
         var ok = new Button { Text = "Extract", DialogResult = DialogResult.OK, Left = 372, Top = 240, Width = 80 };
         var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Left = 458, Top = 240, Width = 80 };

@@ -183,7 +183,9 @@ public sealed partial class MainForm : Form
 		}
 		catch (Exception ex)
 		{
-			// Any failure shows its message on the image tab instead of the previous preview.
+			// Any failure shows its message on the image tab instead of the previous preview, and
+			// drops a previous model so the model keys no longer draw it.
+			ShowModelSurface(false);
 			_image.Image = null;
 			_imageInfo.Text = $"Cannot preview: {ex.Message}";
 			_tabs.SelectedIndex = 0;
@@ -541,6 +543,7 @@ public sealed partial class MainForm : Form
 		if (_previews.TryGet(cacheKey, out Bitmap? cached))
 		{
 			_image.Image = cached;
+			_imageInfo.Text = cached!.Tag as string;
 			_tabs.SelectedIndex = 0;
 			return;
 		}
@@ -589,6 +592,8 @@ public sealed partial class MainForm : Form
 		_image.Image = bitmap;
 		_imageInfo.Text = $"{entry.Path}\n{surface.Width}x{surface.Height} {surface.Format}  •  {codec.Name}  •  {entry.Size:N0} bytes  •  decoded in {stopwatch.Elapsed.TotalMilliseconds:N1} ms"
 						  + (qualityWarning is null ? "" : $"\n⚠ {qualityWarning}");
+		// Kept with the cached picture, which shows it again when the entry is selected later.
+		bitmap.Tag = _imageInfo.Text;
 		_tabs.SelectedIndex = 0;
 	}
 

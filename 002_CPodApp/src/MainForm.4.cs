@@ -756,8 +756,9 @@ public sealed partial class MainForm : Form
         // The form sees keys first; leave them to a focused editor.
         KeyDown += (s, e) =>
         {
-            // With no model shown, the keys stay with the list (arrows move through it).
-            if (_text.Focused || _search.Focused || _model == null)
+            // With no model shown, the keys stay with the list (arrows move through it); chords with
+            // Alt or Ctrl stay with the menus.
+            if (_text.Focused || _search.Focused || _model == null || e.Alt || e.Control)
                 return;
             // Keys go to the cockpit when it's open: `E` means the driver's-eye view, and the
             // arrows and draw modes work as on a model.

@@ -325,10 +325,12 @@ namespace CPod.App
         // The timing also covers disposing the old archive and clearing the caches, not just the
         // Open call.
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        // Opened first, so a pod that can't be opened leaves the current one in place.
+        var opened = PodArchive.Open( path );
         _archive?.Dispose();
         InvalidateTextureLibrary();
         _previews.Clear();
-        _archive = PodArchive.Open( path );
+        _archive = opened;
         stopwatch.Stop();
         // The directory and recent list are updated only after Open succeeds.
         _settings.LastOpenDirectory = System.IO.Path.GetDirectoryName( path );

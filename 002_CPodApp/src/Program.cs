@@ -20,7 +20,9 @@ internal static class Program
 
         // A path on the command line opens the pod immediately — shell context menu, "open with",
         // or shortcut all pass the file this way.
-        var initial = args.FirstOrDefault(File.Exists);
+        // An option's value, such as the --capture target, is not a file to open.
+        var initial = args.Where((_, i) => i == 0 || args[i - 1] is not ("--capture" or "--select" or "--dialog" or "--mode"))
+            .FirstOrDefault(File.Exists);
         if (initial is not null)
         {
             // Deferred to Shown so the pod opens into a window that is already on screen.

@@ -72,6 +72,12 @@ public class AppTests
         Assert.Equal(2, ListCount(app));
         Assert.EndsWith("test.pod", app.Run(() => app.Form.Text));
 
+        // A pod that can't be opened leaves this one working.
+        File.WriteAllText(dir.File("bad.pod"), "not a pod");
+        app.Answer(() => app.Form.OpenOnStartup(dir.File("bad.pod")), "OK");
+        app.Run(() => app.Form.SelectEntryByPath("B.TXT"));
+        Assert.Equal("b", app.Run(() => app.Control<TextBox>(t => t.Multiline).Text));
+
         app.ChooseFile(() => app.Click("File", "Save List As"), dir.File("out.lst"));
         Assert.Equal(new[] { "A.TXT", @"DATA\B.TXT" }, LstFile.Load(dir.File("out.lst")).Paths);
     }
@@ -84,7 +90,16 @@ public class AppTests
         File.WriteAllText(dir.File("NEW.TXT"), "new");
         using var app = new AppHost(pod);
 
-        app.ChooseFile(() => app.Click("Edit", "Add Files"), dir.File("NEW.TXT"));
+        // The prompt starts on a remembered custom folder; picking from the list goes to that folder.
+        (app.Settings.AskFolderOnAdd, app.Settings.LastAddFolder) = (true, "MINE");
+        app.ChooseFile(() => app.Click("Edit", "Add Files"), dir.File("NEW.TXT"), finish: false);
+        var ask = app.WaitFor(() => Application.OpenForms.OfType<CPod.App.AddFolderForm>().FirstOrDefault());
+        app.Run(() =>
+        {
+            AppHost.Controls<ListBox>(ask).Single().SelectedItem = "MODELS";
+            AppHost.Controls<Button>(ask).First(b => b.Text == "Add").PerformClick();
+        });
+        app.Finish();
         Assert.Equal(2, ListCount(app));
         Assert.Contains("*", app.Run(() => app.Form.Text));
 
@@ -99,14 +114,15 @@ public class AppTests
         app.Run(() => AppHost.Controls<Button>(report).First().PerformClick());
         app.Finish();
         Assert.Equal("a", File.ReadAllText(Path.Combine(dir.Path, "out", "DATA", "A.TXT")));
-        Assert.Equal("new", File.ReadAllText(Path.Combine(dir.Path, "out", "NEW.TXT")));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(dir.Path, "out", "MODELS", "NEW.TXT")));
+        Assert.Equal(new[] { @"DATA\A.TXT", @"MODELS\NEW.TXT" }, LstFile.Load(Path.Combine(dir.Path, "out", "test.lst")).Paths);
     }
 
     [Fact]
     public void ModelViewTurnsByDragAndKeys()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(dir.Pod((@"MODELS\CUBE.BIN", Cube()), ("A.TXT", Ascii("a"))));
+        using var app = new AppHost(dir.Pod((@"MODELS\CUBE.BIN", Cube()), ("A.TXT", Ascii("a")), (@"MODELS\BAD.BIN", [])));
         var view = app.Run(() => app.Control<PictureBox>());
         string Capacity() => app.Run(() => app.Form.Controls.OfType<StatusStrip>().Single().Items[1].Text);
         byte[] Frame() => app.Run(() =>
@@ -142,6 +158,9 @@ public class AppTests
         Assert.StartsWith("Wireframe", Capacity());
         Key(Keys.F);
         Assert.StartsWith("Flat", Capacity());
+        // A chord is the menus': Alt+W leaves the mode.
+        Assert.False(Key(Keys.W | Keys.Alt).SuppressKeyPress);
+        Assert.StartsWith("Flat", Capacity());
         Key(Keys.V);
         Assert.True(app.Run(() => app.Form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "&View")
             .DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text.Contains("Vertices")).Checked));
@@ -151,5 +170,9 @@ public class AppTests
         Key(Keys.Left);
         Key(Keys.Home);
         Assert.Equal(start, Frame());
+
+        // A model that fails to parse replaces the cube: the keys no longer draw it.
+        app.Run(() => app.Form.SelectEntryByPath("BAD"));
+        Assert.False(Key(Keys.W).SuppressKeyPress);
     }
 }

@@ -70,8 +70,10 @@ public class AppToolsTests
     public void DoubleClickAndEnlargePreviewShowTheImage()
     {
         using var dir = new TempDir();
-        using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp())));
-        app.Run(() => app.Form.SelectEntryByPath("GRASS"));
+        using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp()), (@"ART\SKY.BMP", Bmp())));
+        // Back to an image seen before: its picture comes from the cache, with its own description.
+        foreach (var entry in new[] { "GRASS", "SKY", "GRASS" }) app.Run(() => app.Form.SelectEntryByPath(entry));
+        Assert.StartsWith(@"ART\GRASS.BMP", app.Run(() => app.Control<Label>(l => l.Text.StartsWith(@"ART\")).Text));
 
         var onDoubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var viewer = app.Open<ImageViewerForm>(() => onDoubleClick.Invoke(Preview(app), [EventArgs.Empty]));
@@ -110,7 +112,7 @@ public class AppToolsTests
     }
 
     [Fact]
-    public void BatchConvertWritesEveryFormatForTheSelection()
+    public void BatchConvertWritesEveryFormatForTheChosenScope()
     {
         using var dir = new TempDir();
         using var app = new AppHost(dir.Pod((@"ART\GRASS.BMP", Bmp()), (@"ART\SKY.BMP", Bmp()), ("README.TXT", Text("x"))));
@@ -120,13 +122,15 @@ public class AppToolsTests
         app.Run(() =>
         {
             foreach (var box in AppHost.Controls<CheckBox>(form).Where(b => b.Text is "BMP" or "TGA" or "RAW + ACT")) box.Checked = true;
+            // GRASS is selected, but the user picks the whole pod.
+            AppHost.Controls<RadioButton>(form).Single(b => b.Text.StartsWith("Every")).PerformClick();
             AppHost.Controls<TextBox>(form).Single().Text = output;
             AppHost.Controls<Button>(form).Single(b => b.Text == "&Convert").PerformClick();
         });
-        app.WaitUntil(() => File.Exists(Path.Combine(output, "GRASS.act")));
+        app.WaitUntil(() => Directory.Exists(output) && Directory.GetFiles(output).Length == 10);
         Close(app, form);
 
-        Assert.Equal(["GRASS.act", "GRASS.bmp", "GRASS.png", "GRASS.raw", "GRASS.tga"],
+        Assert.Equal(["GRASS.act", "GRASS.bmp", "GRASS.png", "GRASS.raw", "GRASS.tga", "SKY.act", "SKY.bmp", "SKY.png", "SKY.raw", "SKY.tga"],
             Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
         Assert.Equal(Picture().Pixels, TextureCodecs.Decode(File.ReadAllBytes(Path.Combine(output, "GRASS.png"))).ToBgr24().Pixels);
     }

@@ -59,13 +59,14 @@ public class PodZipTests
             v = verifier.Verify(a, index);
         }
         Assert.Equal((1, 5L, 1, 6L, 1), (v.Identical, v.IdenticalBytes, v.Modified, v.ModifiedBytes, v.Unverified));
-        Assert.Equal([@"ART\CHANGED.RAW"], v.ModifiedPaths);
+        // GONE.TXT has no copy in a stock pod, so it ships like the replaced one.
+        Assert.Equal([@"ART\CHANGED.RAW", @"DATA\GONE.TXT"], v.ModifiedPaths);
 
         var keep = v.ModifiedPaths.ToHashSet(StringComparer.OrdinalIgnoreCase);
         PodZipEstimate e = PodZipService.SaveDistributionCopy(a, index, dir.File("dist.pod"), keep);
         using var dist = PodArchive.Open(dir.File("dist.pod"));
-        Assert.Equal([@"ART\CHANGED.RAW", @"ART\NEW.RAW"], dist.Entries.Select(x => x.Path));
-        Assert.Equal((2, 9L, new FileInfo(dir.File("dist.pod")).Length), (e.StockEntries, e.StockBytes, e.ReducedSize));
+        Assert.Equal([@"ART\CHANGED.RAW", @"DATA\GONE.TXT", @"ART\NEW.RAW"], dist.Entries.Select(x => x.Path));
+        Assert.Equal((1, 5L, new FileInfo(dir.File("dist.pod")).Length), (e.StockEntries, e.StockBytes, e.ReducedSize));
         Assert.Equal(4, a.Entries.Count);
         Assert.Equal(pod, a.FilePath);
         Assert.False(a.IsDirty);

@@ -38,7 +38,8 @@ public sealed class StockContentVerifier : IDisposable
             {
                 case StockMatch.Identical: identical++; identicalBytes += e.Size; break;
                 case StockMatch.Modified: modified++; modifiedBytes += e.Size; modifiedPaths.Add(e.Path); break;
-                case StockMatch.Unverified: unverified++; break;
+                // With no stock copy to fall back on, an unverified entry ships like a modified one.
+                case StockMatch.Unverified: unverified++; modifiedPaths.Add(e.Path); break;
             }
         }
         return new(identical, identicalBytes, modified, modifiedBytes, unverified, modifiedPaths);
