@@ -56,6 +56,19 @@ public class AppToolsTests
         return stream.ToArray();
     }
 
+    [Fact]
+    public void ModelWalkReadsEveryKeyframeSlotAndKeepsABrokenBranchIncomplete()
+    {
+        string[] frames = Enumerable.Range(1, 18).Select(i => $"F{i}.BIN").ToArray();
+        Assert.Equal(frames, BinModel.Parse(Keyframes(frames)).Keyframe!.Frames);
+
+        // MRGL_ORDER with one branch to EOL and one to an opcode outside the known range.
+        int[] order = [(int)MrglOp.Order, 0, 0, 0, 0, 28, 32, 0, 99];
+        BinModel model = BinModel.Parse(order.SelectMany(BitConverter.GetBytes).ToArray());
+        Assert.False(model.Complete);
+        Assert.StartsWith("Stopped at byte 32", model.ParseNote);
+    }
+
     private static void Save(AppHost app)
     {
         app.Click("File", "Save");

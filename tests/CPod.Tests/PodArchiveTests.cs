@@ -62,6 +62,16 @@ public class PodArchiveTests
         // The payloads stay where they were; only B's bytes and the records changed.
         Assert.Equal(Encoding.ASCII.GetBytes("aaaaBBBBcccc"), after.Skip(after.Length - 12));
         Assert.False(File.Exists(PodArchive.BackupPathFor(pod)));
+
+        // A move together with a same-size replace keeps every entry's own bytes.
+        using (var a = PodArchive.Open(pod))
+        {
+            a.MoveTo(a.Find("B.TXT")!, 0);
+            a.Replace(a.Find("C.TXT")!, Encoding.ASCII.GetBytes("CCCC"));
+            a.Save();
+        }
+        using var b = PodArchive.Open(pod);
+        Assert.Equal(new[] { "B.TXT=BBBB", "C.TXT=CCCC", @"DATA\Z.TXT=aaaa" }, b.Entries.Select(e => e.Path + "=" + Text(b, e.Path)));
     }
 
     [Theory]
@@ -116,6 +126,11 @@ public class PodArchiveTests
         Assert.Equal(new[] { @"DATA\X.RAW -> DATA_X.RAW" }, flat.Renamed);
         Assert.Equal("one", File.ReadAllText(Path.Combine(dir.Path, "flat", "X.RAW")));
         Assert.Equal("two", File.ReadAllText(Path.Combine(dir.Path, "flat", "DATA_X.RAW")));
+
+        // An entry path that climbs out of the destination is refused, and nothing lands beside it.
+        using var up = PodArchive.Open(MakePod(dir, (@"..\UP.TXT", "up")));
+        Assert.Throws<InvalidDataException>(() => up.ExtractAll(dir.File("up")));
+        Assert.False(File.Exists(dir.File("UP.TXT")));
     }
 
     [Fact]

@@ -53,12 +53,12 @@ public class TracksTests
     public void NameLimitAndStemWarningsFlagOnlyBadNames()
     {
         using var a = Pod((@"ART\ABCDEFGHIJKLMNOPQRS.RAW", "x"), (@"ART\ABCDEFGHIJKLMNOPQR.RAW", "x"),
-            (@"WORLD\MUDPIT01.SIT", Sit), (@"WORLD\MUDPIT02.SIT", Sit), (@"WORLD\MUDPIT.SIT", Sit));
+            (@"WORLD\MUDPIT01.SIT", Sit), (@"WORLD\MUDPIT02.SIT", Sit), (@"WORLD\MUDPIT0.SIT", Sit), (@"WORLD\MUDPIT.SIT", Sit));
 
         NameLimitIssue issue = Assert.Single(NameLimits.Inspect(a));
         Assert.Equal((NameRole.Asset, "ABCDEFGHIJKLMNOPQRS"), (issue.Role, issue.Name));
         StemCollisionGroup group = Assert.Single(StemCollision.Find(a));
-        Assert.Equal(("MUDPIT0", 2), (group.Prefix, group.Tracks.Count));
+        Assert.Equal(("MUDPIT0", 3), (group.Prefix, group.Tracks.Count));
     }
 
     [Theory]

@@ -202,6 +202,13 @@ public sealed class BinModel
                         return;
                     }
                     Walk(data, (int)at, depth + 1);
+                    // A branch that stopped on a bad record keeps its note, and the walk is not complete.
+                    if (ParseNote.StartsWith("Stopped", StringComparison.Ordinal)
+                        || ParseNote.StartsWith("Aborted", StringComparison.Ordinal))
+                    {
+                        Complete = false;
+                        return;
+                    }
                 }
                 Complete = true;
                 ParseNote = $"{Vertices.Count} vertices, {Faces.Count} faces, {TextureNames.Count} texture(s); " +
@@ -335,10 +342,11 @@ public sealed class BinModel
             case MrglOp.KeyFrame:
             case MrglOp.KeyFrame64:
             {
-                // Field 2 is the frame count, field 3 the time per frame; the names are fixed-size slots.
+                // Field 2 is the frame count, field 3 the time per frame; the names are fixed-size slots,
+                // as many as fit in the record after its header.
                 bool wide = op == MrglOp.KeyFrame64;
                 int width = wide ? MaxTexture64NameLength + 1 : MaxTextureNameLength + 1;
-                int declared = Math.Clamp(Field(2), 0, width);
+                int declared = Math.Clamp(Field(2), 0, (Advance(data, pos, op, out _) - 24) / width);
                 var models = new List<string>(declared);
                 for (int i = 0; i < declared; i++)
                 {

@@ -34,8 +34,8 @@ public sealed class LstFile
                 $"archive (its header reads as a POD directory). Rename it to .pod " +
                 $"and open it directly.");
 
-        // ASCII decoding turns any byte above 0x7F into '?'.
-        LstFile lst = Parse(Encoding.ASCII.GetString(raw));
+        // UTF-8, as Save writes it; an ASCII list reads the same.
+        LstFile lst = Parse(Encoding.UTF8.GetString(raw));
         lst.FilePath = path;
         return lst;
     }

@@ -266,8 +266,9 @@ public sealed class Pod1Format : IPodFormat
                     PodEntry e = dir.Entries[i];
                     PodBaseline.Item bi = baseline.Items[i];
 
-                    if (e.Payload is PodSlicePayload s && s.SourceOffset == bi.Offset)
-                        continue;   // already in place
+                    // Already in place, or a reorder's record already points at it where it stands.
+                    if (e.Payload is PodSlicePayload s && (s.SourceOffset == bi.Offset || changes.HasFlag(PodChange.Order)))
+                        continue;
 
                     // A payload that moved must fill exactly its old extent; otherwise the patch
                     // returns false.

@@ -201,7 +201,9 @@ public sealed class PodArchive : IDisposable
                           && entry.Size == loaded.Size;
             if (!unchanged)
             {
-                if (entry.Size == loaded.Size)
+                // A slice that moved still holds another entry's slot, so writing it over its own
+                // would overwrite data a record still points at.
+                if (entry.Size == loaded.Size && entry.Payload is not PodSlicePayload)
                     changes |= PodChange.SameSizePayloads;      // intra-.dir patchable
                 else
                     return changes | PodChange.Layout;           // shifts everything after it
@@ -471,8 +473,13 @@ public sealed class PodArchive : IDisposable
                 }
                 else
                 {
-                    outPath = Path.Combine(destinationDir,
-                        entry.Path.Replace('\\', Path.DirectorySeparatorChar));
+                    outPath = Path.GetFullPath(Path.Combine(destinationDir,
+                        entry.Path.Replace('\\', Path.DirectorySeparatorChar)));
+                    // GetFullPath has collapsed "..", so this keeps a rooted or parent-directory
+                    // entry path from writing outside the destination folder.
+                    if (!outPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(destinationDir))
+                                            + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException($"{entry.Path} points outside the destination folder.");
                     System.IO.Directory.CreateDirectory(Path.GetDirectoryName(outPath)!);
                 }
 

@@ -22,7 +22,7 @@ public static class StemCollision
     /// <summary>
     ///     All the collisions among the given paths — the pure core, so the
     ///     detection is testable without an archive. Caseless: prefixes that
-    ///     differ only in case fall into one group. Stems no longer than the
+    ///     differ only in case fall into one group. Stems shorter than the
     ///     prefix are skipped.
     /// </summary>
     public static List<StemCollisionGroup> Find(IEnumerable<string> trackPaths)
@@ -32,9 +32,9 @@ public static class StemCollision
         foreach (string path in trackPaths)
         {
             string stem = Path.GetFileNameWithoutExtension(path);
-            // Stems of 7 characters or fewer cannot share a truncated prefix with a different
-            // stem, so they are skipped.
-            if (stem.Length <= UiPrefixLength)
+            // Stems shorter than 7 characters cannot share a truncated prefix with a different
+            // stem, so they are skipped; one of exactly 7 is the prefix of the longer stems.
+            if (stem.Length < UiPrefixLength)
                 continue;
             // "mudpit01" and "mudpit02" both give "mudpit0" and fall into one group.
             string prefix = stem[..UiPrefixLength];

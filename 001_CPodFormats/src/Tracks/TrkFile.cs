@@ -198,7 +198,7 @@ public sealed class TrkFile
     /// <summary>Every file this .TRK names: every asset, and the 3D cockpit.</summary>
     public IEnumerable<string> ReferencedAssets()
     {
-        foreach (string? name in new[] { TruckModelBaseName, AxleModelName, ShockTextureName, BarTextureName })
+        foreach (string? name in new[] { TruckModelBaseName, TireModelBaseName, AxleModelName, ShockTextureName, BarTextureName })
             if (!string.IsNullOrWhiteSpace(name)) yield return name!;
         foreach (string wave in _waveFiles) yield return wave;
         foreach (TruckLight light in _lights)
