@@ -97,8 +97,8 @@ public sealed partial class MainForm : Form
         // Only one operation is tracked: starting another cancels the one in flight before its
         // token source is replaced.
         _operation?.Cancel();
-        _operation = new CancellationTokenSource();
-        var ct = _operation.Token;
+        var operation = _operation = new CancellationTokenSource();
+        var ct = operation.Token;
 
         _progress.Visible = true;
         _cancelButton.Visible = true;
@@ -149,11 +149,14 @@ public sealed partial class MainForm : Form
         finally
         {
             // Runs on success, cancel and failure alike, so the progress bar and Cancel button
-            // never stay visible.
-            _progress.Visible = false;
-            _cancelButton.Visible = false;
-            _operation?.Dispose();
-            _operation = null;
+            // never stay visible; once a newer operation has replaced this one, they are its own.
+            operation.Dispose();
+            if (_operation == operation)
+            {
+                _progress.Visible = false;
+                _cancelButton.Visible = false;
+                _operation = null;
+            }
             UpdateUi();
         }
     }

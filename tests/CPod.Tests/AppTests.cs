@@ -119,6 +119,49 @@ public class AppTests
     }
 
     [Fact]
+    public void ASecondExtractKeepsItsProgressAndCancelWhenTheFirstEnds()
+    {
+        using var dir = new TempDir();
+        using var app = new AppHost(dir.Pod(("A.TXT", Ascii("a")), ("B.TXT", Ascii("b"))));
+        // Each extraction waits on its first file, a pipe, until the test reads it; another
+        // process reads it, as the app's own file sharing refuses a second handle, and gives up
+        // when an extraction was cancelled before it opened the pipe.
+        foreach (var folder in new[] { "one", "two" })
+        {
+            Directory.CreateDirectory(dir.File(folder));
+            System.Diagnostics.Process.Start("mkfifo", Path.Combine(dir.Path, folder, "A.TXT"))!.WaitForExit();
+        }
+        void ExtractAll(string folder)
+        {
+            var options = app.Open<Form>(() => app.Click("Edit", "Extract All"), f => f.Text == "Extract All");
+            app.Run(() =>
+            {
+                AppHost.Controls<TextBox>(options).First().Text = dir.File(folder);
+                AppHost.Controls<Button>(options).First(b => b.Text == "Extract").PerformClick();
+            });
+            app.Finish();
+        }
+        string Read(string folder)
+        {
+            using var cat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("timeout", $"10 cat \"{Path.Combine(dir.Path, folder, "A.TXT")}\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
+            return cat.StandardOutput.ReadToEnd();
+        }
+        var cancel = app.Run(() => app.Form.Controls.OfType<StatusStrip>().Single().Items.OfType<ToolStripButton>().Single(i => i.Text == "Cancel"));
+
+        ExtractAll("one");
+        // The second cancels the first, which ends once its file is opened for reading.
+        ExtractAll("two");
+        Read("one");
+        app.WaitUntil(() => app.Status.EndsWith("cancelled"));
+        Assert.True(app.Run(() => cancel.Available));
+
+        // Cancel still reaches the second: its file stays empty.
+        app.Run(() => cancel.PerformClick());
+        Assert.Equal("", Read("two"));
+        app.WaitUntil(() => !app.Run(() => cancel.Available));
+    }
+
+    [Fact]
     public void ModelViewTurnsByDragAndKeys()
     {
         using var dir = new TempDir();
