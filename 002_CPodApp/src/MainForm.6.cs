@@ -79,12 +79,13 @@ public sealed partial class MainForm : Form
                 "Create POD from list", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (go != DialogResult.Yes) return;
 
-            // The current archive and its caches are dropped only after both prompts pass, so
-            // cancelling at any point leaves the open archive untouched.
+            // The current archive and its caches are dropped only after both prompts pass and the
+            // build succeeds, so cancelling or a failed build leaves the open archive untouched.
+            var built = list.BuildArchive();
             _archive?.Dispose();
             InvalidateTextureLibrary();
             _previews.Clear();
-            _archive = list.BuildArchive();
+            _archive = built;
             _search.Clear();
             RefreshList();
             SetStatus($"Built from {Path.GetFileName(listPath)} — {resolved.Count:N0} entries, not yet saved");

@@ -849,10 +849,12 @@ public sealed partial class MainForm : Form
 
             // The old archive and the texture library are dropped before the new archive is
             // assigned. The library was filled from the old load order during the check above.
+            // Built first, so a failed build leaves the current one in place.
+            var built = TruckPod.BuildArchive(manifest);
             _archive?.Dispose();
             InvalidateTextureLibrary();
             _previews.Clear();
-            _archive = TruckPod.BuildArchive(manifest);
+            _archive = built;
             _archive.Comment = "Made by " + AppName + " " + AppVersion;
 
             _search.Clear();

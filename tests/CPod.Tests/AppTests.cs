@@ -83,6 +83,26 @@ public class AppTests
     }
 
     [Fact]
+    public void BuildFromListThatFailsKeepsThePod()
+    {
+        using var dir = new TempDir();
+        using var app = new AppHost(dir.Pod(("A.TXT", Ascii("a"))));
+        File.WriteAllText(dir.File("B.TXT"), "b");
+        File.WriteAllText(dir.File("b.lst"), "B.TXT\r\n");
+
+        // The listed file goes away while the build is being confirmed, so the build fails.
+        var ask = app.Open<Form>(() => app.Form.OpenOnStartup(dir.File("b.lst")), f => f.GetType().Name == "MessageBoxForm");
+        File.Delete(dir.File("B.TXT"));
+        app.Run(() => AppHost.Controls<Button>(ask).First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+        var error = app.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != ask && f.Visible && f.GetType().Name == "MessageBoxForm"));
+        app.Run(() => AppHost.Controls<Button>(error).First().PerformClick());
+        app.Finish();
+
+        app.Run(() => app.Form.SelectEntryByPath("A.TXT"));
+        Assert.Equal("a", app.Run(() => app.Control<TextBox>(t => t.Multiline).Text));
+    }
+
+    [Fact]
     public void AddsFilesAndExtractsAll()
     {
         using var dir = new TempDir();
