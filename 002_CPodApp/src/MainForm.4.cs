@@ -290,7 +290,9 @@ public sealed partial class MainForm : Form
         _cockpit = cockpit;
         _cockpitLayout = layout;
         _model = cockpit.Model;
-        _modelTextures = LoadModelTextures(_model);
+        // Without the library the cockpit is shown untextured, with no texture report.
+        if (_textureLibrary is null) (_modelTextures, _textureDetails) = (new(), new());
+        else _modelTextures = LoadModelTextures(_model);
         // Found parts are counted, leaving out the "(flat square)" pieces.
         var assembled = cockpit.Pieces.Count(p => p.Source != null && p.Model != "(flat square)");
         _cockpitBanner = cockpit.Missing > 0

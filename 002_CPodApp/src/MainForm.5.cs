@@ -104,7 +104,7 @@ namespace CPod.App
     private string PaletteSourceLabel( PodEntry entry )
     {
       var sibling = System.IO.Path.ChangeExtension( entry.Path, ".ACT" );
-      if ( _archive!.Find( sibling ) is not null ) return sibling;
+      if ( _archive!.Find( sibling ) is { Size: 768 } ) return sibling;
 
       var external = _settings.DefaultActPath;
       if ( external is not null && System.IO.File.Exists( external ) )
@@ -212,9 +212,10 @@ namespace CPod.App
         if ( frame is not null )
         {
           using var rendered = SurfaceBitmap.ToBitmap( frame );
-          // The overlay offset is the view's screen origin minus the form's client screen origin.
+          // The overlay offset is the view's screen origin minus the bitmap's: the form's client
+          // origin under Mono, else its outer corner, as DrawToBitmap includes the frame.
           var viewOrigin = _gl.PointToScreen( Point.Empty );
-          var formOrigin = PointToScreen( Point.Empty );
+          var formOrigin = Program.OnMono ? PointToScreen( Point.Empty ) : Location;
           using var graphics = Graphics.FromImage( bitmap );
           graphics.DrawImageUnscaled( rendered, viewOrigin.X - formOrigin.X, viewOrigin.Y - formOrigin.Y );
         }
@@ -599,7 +600,7 @@ namespace CPod.App
         // Notepad is used when no editor is set or the set path does not exist.
         var editor = _settings.TextEditorPath is { Length: > 0 } p && File.Exists( p ) ? p : "notepad.exe";
         // The path is quoted so spaces in the temp folder keep it one argument.
-        System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( editor, $"\"{temporary}\"" ) { UseShellExecute = false } );
+        System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( editor, $"\"{temporary}\"" ) { UseShellExecute = false } )?.Dispose();
         SetStatus( $"Opened {entry.Path} in {System.IO.Path.GetFileName( editor )} (a temp copy — edits don't save back)" );
       }
       catch ( Exception ex ) { Error( "Could not open in text editor", ex ); }

@@ -624,20 +624,22 @@ public sealed partial class MainForm : Form
             _settings.Save();
         }
 
+        var extracted = false;
         await RunOperation("Extracting " + name, (progress, ct) =>
         {
             // Extract runs as one uncancellable call, so cancellation is checked just once, before
             // it starts.
             ct.ThrowIfCancellationRequested();
             _archive.Extract(entry, target);
+            extracted = true;
             // Progress is reported once, as complete, after the single file is written.
             progress.Report(new PodProgress(entry.Path, entry.Size, entry.Size));
             return Task.CompletedTask;
         });
 
-        // The status is set only if the file actually exists, so a failed or cancelled extract
-        // reports nothing.
-        if (File.Exists(target))
+        // The status is set only if the extract finished, so a failed or cancelled extract reports
+        // nothing, even over an older file of that name.
+        if (extracted)
             SetStatus($"Extracted {Path.GetFileName(target)} to {dir}");
     }
 
