@@ -79,12 +79,13 @@ public sealed partial class MainForm : Form
                 "Create POD from list", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (go != DialogResult.Yes) return;
 
-            // The current archive and its caches are dropped only after both prompts pass, so
-            // cancelling at any point leaves the open archive untouched.
+            // The current archive and its caches are dropped only after both prompts pass and the
+            // build succeeds, so cancelling or a failed build leaves the open archive untouched.
+            var built = list.BuildArchive();
             _archive?.Dispose();
             InvalidateTextureLibrary();
             _previews.Clear();
-            _archive = list.BuildArchive();
+            _archive = built;
             _search.Clear();
             RefreshList();
             SetStatus($"Built from {Path.GetFileName(listPath)} — {resolved.Count:N0} entries, not yet saved");
@@ -97,8 +98,8 @@ public sealed partial class MainForm : Form
         // Only one operation is tracked: starting another cancels the one in flight before its
         // token source is replaced.
         _operation?.Cancel();
-        _operation = new CancellationTokenSource();
-        var ct = _operation.Token;
+        var operation = _operation = new CancellationTokenSource();
+        var ct = operation.Token;
 
         _progress.Visible = true;
         _cancelButton.Visible = true;
@@ -149,11 +150,14 @@ public sealed partial class MainForm : Form
         finally
         {
             // Runs on success, cancel and failure alike, so the progress bar and Cancel button
-            // never stay visible.
-            _progress.Visible = false;
-            _cancelButton.Visible = false;
-            _operation?.Dispose();
-            _operation = null;
+            // never stay visible; once a newer operation has replaced this one, they are its own.
+            operation.Dispose();
+            if (_operation == operation)
+            {
+                _progress.Visible = false;
+                _cancelButton.Visible = false;
+                _operation = null;
+            }
             UpdateUi();
         }
     }
