@@ -38,8 +38,10 @@ public sealed class ImageViewerForm : Form
         _scroller.BackColor = Color.FromArgb(32, 32, 32);
         _scroller.Controls.Add(_picture);
 
-        BuildToolbar(surface);
+        // The panel goes in before the toolbar, so it is docked last and fills only what the
+        // toolbar leaves.
         Controls.Add(_scroller);
+        BuildToolbar(surface);
 
         _picture.MouseDown += OnMouseDown;
         _picture.MouseMove += OnMouseMove;
@@ -141,7 +143,9 @@ public sealed class ImageViewerForm : Form
             return;
         }
         _dragging = true;
-        _dragFrom = e.Location;
+        // In the panel's coordinates: the picture moves as it scrolls, so its own would shift under
+        // the mouse.
+        _dragFrom = e.Location + (Size)_picture.Location;
         _scrollFrom = _scroller.AutoScrollPosition;
         _picture.Cursor = Cursors.SizeAll;
     }
@@ -154,9 +158,10 @@ public sealed class ImageViewerForm : Form
         }
         // AutoScrollPosition reads back negative but is set with positive offsets, hence the
         // negation. Scrolled to 100 it reads -100, and dragging 30 px left then sets 130.
+        var at = e.Location + (Size)_picture.Location;
         _scroller.AutoScrollPosition = new Point(
-            -_scrollFrom.X - (e.X - _dragFrom.X),
-            -_scrollFrom.Y - (e.Y - _dragFrom.Y));
+            -_scrollFrom.X - (at.X - _dragFrom.X),
+            -_scrollFrom.Y - (at.Y - _dragFrom.Y));
     }
 
     private void OnWheel(object? sender, MouseEventArgs e)

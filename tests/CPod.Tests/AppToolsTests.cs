@@ -78,6 +78,22 @@ public class AppToolsTests
         var onDoubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var viewer = app.Open<ImageViewerForm>(() => onDoubleClick.Invoke(Preview(app), [EventArgs.Empty]));
         Assert.Contains("8x8", app.Run(() => viewer.Text));
+        // The picture's panel starts below the toolbar, not under it.
+        var (strip, scroller, picture) = app.Run(() => (AppHost.Controls<ToolStrip>(viewer).Single(), AppHost.Controls<Panel>(viewer).Single(), AppHost.Controls<PictureBox>(viewer).Single()));
+        Assert.Equal(app.Run(() => strip.Bottom), app.Run(() => scroller.Top));
+        // Zoomed in, a drag pans as far as the mouse goes, though the picture moves under it: after
+        // 10 px up the picture is 10 px higher, so 5 px further the mouse is at 35 on it. All in one
+        // go, so the real pointer's events don't come between.
+        static void Raise(Control target, string name, EventArgs e) =>
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, [e]);
+        Assert.Equal(15, app.Run(() =>
+        {
+            for (int i = 0; i < 7; i++) Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.Add));
+            Raise(picture, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 40, 40, 0));
+            Raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 30, 0));
+            Raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 35, 0));
+            return -scroller.AutoScrollPosition.Y;
+        }));
         Close(app, viewer);
         viewer = app.Open<ImageViewerForm>(() => app.Click("View", "Enlarge"));
         Assert.Contains("GRASS.BMP", app.Run(() => viewer.Text));
