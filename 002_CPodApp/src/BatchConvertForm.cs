@@ -121,8 +121,8 @@ public sealed class BatchConvertForm : Form
         footer.SetColumnSpan(_status, 3);
 
         _run.Click += async (_, _) => await RunAsync();
-        // While idle _cancel is null and this only closes the dialog; during a run it also
-        // requests cancellation.
+        // While idle _cancel is null and this only closes the dialog; during a run it only
+        // requests cancellation, since SetRunning takes its DialogResult away meanwhile.
         _close.Click += (_, _) => _cancel?.Cancel();
 
         // Content is added before the footer so it sits in front in z-order and is docked last. It
@@ -295,6 +295,7 @@ public sealed class BatchConvertForm : Form
         _progress.Value = 0;
         _run.Enabled = !running;
         _close.Text = running ? "Cancel" : "Close";
+        _close.DialogResult = running ? DialogResult.None : DialogResult.Cancel;
         // The palette radios aren't locked, but the palette is loaded before the run starts, so
         // changing them mid-run doesn't affect it.
         foreach (Control c in new Control[] { _scopeSelected, _scopeAll, _png, _bmp, _tga, _rawAct, _folder, _preserve, _overwrite })

@@ -152,6 +152,30 @@ public class AppToolsTests
     }
 
     [Fact]
+    public void BatchConvertCancelStopsTheRunAndKeepsTheDialog()
+    {
+        using var dir = new TempDir();
+        using var app = new AppHost(dir.Pod(Enumerable.Range(0, 200).Select(i => ($@"ART\T{i}.BMP", Bmp())).ToArray()));
+        var form = app.Open<BatchConvertForm>(() => app.Click("Tools", "Batch"));
+        Button Named(string text) => AppHost.Controls<Button>(form).Single(b => b.Text == text);
+        app.Run(() =>
+        {
+            foreach (var box in AppHost.Controls<CheckBox>(form).Where(b => b.Text is "BMP" or "TGA" or "RAW + ACT")) box.Checked = true;
+            AppHost.Controls<TextBox>(form).Single().Text = dir.File("out");
+            Named("&Convert").PerformClick();
+            Named("Cancel").PerformClick();
+        });
+        app.WaitUntil(() => app.Run(() => AppHost.Controls<Button>(form).Any(b => b.Text == "Close")));
+        Assert.True(app.Run(() => form.Visible));
+        Assert.StartsWith("Cancelled", app.Run(() => AppHost.Controls<Label>(form).Last().Text));
+
+        // Idle, the button closes the dialog.
+        app.Run(() => Named("Close").PerformClick());
+        app.Finish();
+        Assert.True(app.Run(() => form.IsDisposed));
+    }
+
+    [Fact]
     public void SaveAsRawAndActWritesBothFiles()
     {
         using var dir = new TempDir();
