@@ -215,10 +215,10 @@ public sealed class BatchConvertForm : Form
         foreach (var entry in entries)
         {
             byte[] data;
-            // A read that throws drops the entry before the run starts, so it shows up in neither
-            // the counts nor the report.
+            // A read that throws is handed on as a source whose read throws again, so the run
+            // counts and reports the entry as failed.
             try { data = _archive.Read(entry); }
-            catch { continue; }
+            catch (Exception ex) { sources.Add(new BatchSource(entry.Path, () => throw ex)); continue; }
             // `data` is declared inside the loop body, so each lambda captures its own entry's
             // bytes, not the last ones read.
             sources.Add(new BatchSource(entry.Path, () => data));
