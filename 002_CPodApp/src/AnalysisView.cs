@@ -156,6 +156,8 @@ public sealed class AnalysisView : UserControl
         // controls.
         var progress = new Progress<AnalysisProgress>(prog =>
         {
+            // A report still queued when the scan has ended would overwrite its final status.
+            if (_cancel is null) return;
             // Value above Maximum throws, so Done is clamped to the bar's range.
             _progress.Value = Math.Min(prog.Done, _progress.Maximum);
             // An empty Current marks the last phase, after the per-pod work.
@@ -169,6 +171,8 @@ public sealed class AnalysisView : UserControl
             // The token also goes to Task.Run, so a Stop pressed before the work starts skips it.
             // The await resumes on the UI thread, so Populate runs there.
             _report = await Task.Run(() => PodIniAnalysis.Run(ini, game, stock, progress, _cancel.Token), _cancel.Token);
+            // The progress text goes; Populate may put the capped-list notice in its place.
+            _status.Text = "";
             Populate(_report, stock != null);
         }
         catch (OperationCanceledException)
@@ -178,6 +182,7 @@ public sealed class AnalysisView : UserControl
         }
         catch (Exception ex)
         {
+            _status.Text = "";
             MessageBox.Show(this, ex.Message, "Analyze", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
@@ -198,7 +203,8 @@ public sealed class AnalysisView : UserControl
         _analyze.Enabled = !running;
         _stop.Enabled = running;
         _loadOrder.Enabled = !running;
-        if (!running) _status.Text = "";
+        // Cleared as a run starts, not as it ends, so the cancelled and capped-list notices stay.
+        if (running) _status.Text = "";
     }
 
     private void Populate(PodIniReport r, bool haveStockList)
