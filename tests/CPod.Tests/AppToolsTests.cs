@@ -91,6 +91,22 @@ public class AppToolsTests
         var onDoubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var viewer = app.Open<ImageViewerForm>(() => onDoubleClick.Invoke(Preview(app), [EventArgs.Empty]));
         Assert.Contains("8x8", app.Run(() => viewer.Text));
+        // The picture's panel starts below the toolbar, not under it.
+        var (strip, scroller, picture) = app.Run(() => (AppHost.Controls<ToolStrip>(viewer).Single(), AppHost.Controls<Panel>(viewer).Single(), AppHost.Controls<PictureBox>(viewer).Single()));
+        Assert.Equal(app.Run(() => strip.Bottom), app.Run(() => scroller.Top));
+        // Zoomed in, a drag pans as far as the mouse goes, though the picture moves under it: after
+        // 10 px up the picture is 10 px higher, so 5 px further the mouse is at 35 on it. All in one
+        // go, so the real pointer's events don't come between.
+        static void Raise(Control target, string name, EventArgs e) =>
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, [e]);
+        Assert.Equal(15, app.Run(() =>
+        {
+            for (int i = 0; i < 7; i++) Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.Add));
+            Raise(picture, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 40, 40, 0));
+            Raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 30, 0));
+            Raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 35, 0));
+            return -scroller.AutoScrollPosition.Y;
+        }));
         Close(app, viewer);
         viewer = app.Open<ImageViewerForm>(() => app.Click("View", "Enlarge"));
         Assert.Contains("GRASS.BMP", app.Run(() => viewer.Text));
@@ -146,6 +162,30 @@ public class AppToolsTests
         Assert.Equal(["GRASS.act", "GRASS.bmp", "GRASS.png", "GRASS.raw", "GRASS.tga", "SKY.act", "SKY.bmp", "SKY.png", "SKY.raw", "SKY.tga"],
             Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
         Assert.Equal(Picture().Pixels, TextureCodecs.Decode(File.ReadAllBytes(Path.Combine(output, "GRASS.png"))).ToBgr24().Pixels);
+    }
+
+    [Fact]
+    public void BatchConvertCancelStopsTheRunAndKeepsTheDialog()
+    {
+        using var dir = new TempDir();
+        using var app = new AppHost(dir.Pod(Enumerable.Range(0, 200).Select(i => ($@"ART\T{i}.BMP", Bmp())).ToArray()));
+        var form = app.Open<BatchConvertForm>(() => app.Click("Tools", "Batch"));
+        Button Named(string text) => AppHost.Controls<Button>(form).Single(b => b.Text == text);
+        app.Run(() =>
+        {
+            foreach (var box in AppHost.Controls<CheckBox>(form).Where(b => b.Text is "BMP" or "TGA" or "RAW + ACT")) box.Checked = true;
+            AppHost.Controls<TextBox>(form).Single().Text = dir.File("out");
+            Named("&Convert").PerformClick();
+            Named("Cancel").PerformClick();
+        });
+        app.WaitUntil(() => app.Run(() => AppHost.Controls<Button>(form).Any(b => b.Text == "Close")));
+        Assert.True(app.Run(() => form.Visible));
+        Assert.StartsWith("Cancelled", app.Run(() => AppHost.Controls<Label>(form).Last().Text));
+
+        // Idle, the button closes the dialog.
+        app.Run(() => Named("Close").PerformClick());
+        app.Finish();
+        Assert.True(app.Run(() => form.IsDisposed));
     }
 
     [Fact]
