@@ -445,8 +445,8 @@ public sealed class PodZipForm : Form
             verified ? MessageBoxIcon.Question : MessageBoxIcon.Warning);
         if (confirm != DialogResult.Yes) return;
 
-        // The verified branch removes stock paths minus the replaced set. The unverified branch
-        // leaves the removal rule to PodZipService.Reduce.
+        // The verified branch removes stock paths minus the set that ships, replaced or unverified.
+        // The unverified branch leaves the removal rule to PodZipService.Reduce.
         int removed = verified
             ? _archive.RemoveAll(e => _index.IsStock(e.Path) && !_modifiedPaths!.Contains(e.Path))
             : PodZipService.Reduce(_archive, _index);
