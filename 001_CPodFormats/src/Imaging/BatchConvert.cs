@@ -196,7 +196,7 @@ public static class BatchConverter
         return System.IO.Path.Combine(root, System.IO.Path.ChangeExtension(relative, Extension(output)));
     }
 
-    private static bool IsInsideDirectory(string root, string path)
+    internal static bool IsInsideDirectory(string root, string path)
     {
         var fullRoot = System.IO.Path.GetFullPath(root);
         // The trailing separator keeps root "out" from accepting a path under "out2".

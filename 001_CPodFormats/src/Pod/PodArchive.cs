@@ -473,12 +473,10 @@ public sealed class PodArchive : IDisposable
                 }
                 else
                 {
-                    outPath = Path.GetFullPath(Path.Combine(destinationDir,
-                        entry.Path.Replace('\\', Path.DirectorySeparatorChar)));
-                    // GetFullPath has collapsed "..", so this keeps a rooted or parent-directory
-                    // entry path from writing outside the destination folder.
-                    if (!outPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(destinationDir))
-                                            + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    outPath = Path.Combine(destinationDir,
+                        entry.Path.Replace('\\', Path.DirectorySeparatorChar));
+                    // A rooted or parent-directory entry path would write outside the destination folder.
+                    if (!Imaging.BatchConverter.IsInsideDirectory(destinationDir, outPath))
                         throw new InvalidDataException($"{entry.Path} points outside the destination folder.");
                     System.IO.Directory.CreateDirectory(Path.GetDirectoryName(outPath)!);
                 }
