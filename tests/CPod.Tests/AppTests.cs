@@ -102,6 +102,17 @@ public class AppTests
         Assert.Equal("a", app.Run(() => app.Control<TextBox>(t => t.Multiline).Text));
     }
 
+    /// <summary>Starts Edit > Extract All into <paramref name="folder"/>.</summary>
+    private static void ExtractAll(AppHost app, string folder)
+    {
+        var options = app.Open<Form>(() => app.Click("Edit", "Extract All"), f => f.Text == "Extract All");
+        app.Run(() =>
+        {
+            AppHost.Controls<TextBox>(options).First().Text = folder;
+            AppHost.Controls<Button>(options).First(b => b.Text == "Extract").PerformClick();
+        });
+    }
+
     [Fact]
     public void AddsFilesAndExtractsAll()
     {
@@ -123,12 +134,7 @@ public class AppTests
         Assert.Equal(2, ListCount(app));
         Assert.Contains("*", app.Run(() => app.Form.Text));
 
-        var options = app.Open<Form>(() => app.Click("Edit", "Extract All"), f => f.Text == "Extract All");
-        app.Run(() =>
-        {
-            AppHost.Controls<TextBox>(options).First().Text = dir.File("out");
-            AppHost.Controls<Button>(options).First(b => b.Text == "Extract").PerformClick();
-        });
+        ExtractAll(app, dir.File("out"));
         // The report follows; a quick extraction may show it before the click's handler returns.
         var report = app.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"));
         app.Run(() => AppHost.Controls<Button>(report).First().PerformClick());
@@ -151,16 +157,6 @@ public class AppTests
             Directory.CreateDirectory(dir.File(folder));
             System.Diagnostics.Process.Start("mkfifo", Path.Combine(dir.Path, folder, "A.TXT"))!.WaitForExit();
         }
-        void ExtractAll(string folder)
-        {
-            var options = app.Open<Form>(() => app.Click("Edit", "Extract All"), f => f.Text == "Extract All");
-            app.Run(() =>
-            {
-                AppHost.Controls<TextBox>(options).First().Text = dir.File(folder);
-                AppHost.Controls<Button>(options).First(b => b.Text == "Extract").PerformClick();
-            });
-            app.Finish();
-        }
         string Read(string folder)
         {
             using var cat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("timeout", $"10 cat \"{Path.Combine(dir.Path, folder, "A.TXT")}\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
@@ -168,9 +164,11 @@ public class AppTests
         }
         var cancel = app.Run(() => app.Form.Controls.OfType<StatusStrip>().Single().Items.OfType<ToolStripButton>().Single(i => i.Text == "Cancel"));
 
-        ExtractAll("one");
+        ExtractAll(app, dir.File("one"));
+        app.Finish();
         // The second cancels the first, which ends once its file is opened for reading.
-        ExtractAll("two");
+        ExtractAll(app, dir.File("two"));
+        app.Finish();
         Read("one");
         app.WaitUntil(() => app.Status.EndsWith("cancelled"));
         Assert.True(app.Run(() => cancel.Available));
