@@ -145,7 +145,7 @@ public sealed class Pod1Format : IPodFormat
             // number.
             BinaryPrimitives.WriteInt32LittleEndian(rec.Slice(PathFieldSize), checked((int)e.Size));
             // Offsets accumulate from the end of the directory.
-            BinaryPrimitives.WriteInt32LittleEndian(rec.Slice(36), checked((int)offset));
+            BinaryPrimitives.WriteInt32LittleEndian(rec.Slice(PathFieldSize + 4), checked((int)offset));
             offset += e.Size;
         }
 
