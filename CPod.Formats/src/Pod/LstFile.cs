@@ -60,7 +60,7 @@ public sealed class LstFile
     /// </summary>
     public static bool LooksLikePod(ReadOnlySpan<byte> data)
     {
-        if (data.Length < 84)
+        if (data.Length < Pod1Format.HeaderSize)
             return false;
 
         int count = BinaryPrimitives.ReadInt32LittleEndian(data);
@@ -69,7 +69,7 @@ public sealed class LstFile
         if (count <= 0 || count > 1_000_000)
             return false;
         // A file of exactly 84 bytes skips this fit check.
-        if (84L + (long)count * 40 > data.Length && data.Length > 84)
+        if (Pod1Format.HeaderSize + (long)count * Pod1Format.EntrySize > data.Length && data.Length > Pod1Format.HeaderSize)
             return false;
 
         // A text list holds no NUL bytes, so one NUL among the first 256 bytes decides it.

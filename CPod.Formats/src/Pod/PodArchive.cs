@@ -85,7 +85,7 @@ public sealed class PodArchive : IDisposable
 
     private static IPodFormat Detect(FileStream fs)
     {
-        Span<byte> head = stackalloc byte[84];
+        Span<byte> head = stackalloc byte[Pod1Format.HeaderSize];
         int read = RandomAccess.Read(fs.SafeFileHandle, head, 0);
 
         // A POD file is started by its header, and that structure is what we recognise.

@@ -60,10 +60,10 @@ public static class PodDoctor
         string file = Path.GetFileName(name);
 
         // Below a header this cannot be any format in the series, damaged or not.
-        if (length < 84)
+        if (length < Pod1Format.HeaderSize)
         {
             return new PodDiagnosis(PodRejection.TooSmall,
-                $"'{file}' is {length:N0} bytes. An empty POD is {84} bytes of " +
+                $"'{file}' is {length:N0} bytes. An empty POD is {Pod1Format.HeaderSize} bytes of " +
                 $"header, so there is not enough here to be one.", 0);
         }
 
