@@ -441,7 +441,7 @@ public sealed class PodArchive : IDisposable
         // Visits each payload slice by ascending offset, so extraction reads the POD
         // front-to-back.
         var list = entries.OrderBy(static e => e.Payload is PodSlicePayload s ? s.SourceOffset : long.MaxValue).ToList();
-        long totalBytes = list.Sum(static e => (long)e.Size);
+        long totalBytes = list.Sum(static e => e.Size);
         long done = 0;
         int files = 0;
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
