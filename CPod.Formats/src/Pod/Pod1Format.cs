@@ -216,7 +216,7 @@ public sealed class Pod1Format : IPodFormat
                 Span<byte> region = recBuf.AsSpan(0, dirBytes);
                 // True whenever Order is set, with or without Names; every record then takes its
                 // offset from the payload's own slice.
-                bool orderOnly = changes.HasFlag(PodChange.Order);
+                bool reordered = changes.HasFlag(PodChange.Order);
 
                 for (int i = 0; i < dir.Entries.Count; i++)
                 {
@@ -224,7 +224,7 @@ public sealed class Pod1Format : IPodFormat
                     long size;
                     long offset;
 
-                    if (orderOnly)
+                    if (reordered)
                     {
                         // The payload stays where it already is on disk; a payload
                         // that is not a disk slice has no offset to write.
