@@ -204,7 +204,7 @@ public sealed class PodArchive : IDisposable
                 // A slice that moved still holds another entry's slot, so writing it over its own
                 // would overwrite data a record still points at.
                 if (entry.Size == loaded.Size && entry.Payload is not PodSlicePayload)
-                    changes |= PodChange.SameSizePayloads;      // intra-.dir patchable
+                    changes |= PodChange.SameSizePayloads;      // patchable in place
                 else
                     return changes | PodChange.Layout;           // shifts everything after it
             }
