@@ -58,7 +58,7 @@ public sealed class PaletteMatcher
         ushort cached = memo[key];
         if (cached != Unset) return (byte)cached;
 
-        byte best = MatchExact(r, g, b);
+        byte best = MatchUncached(r, g, b);
         memo[key] = best;
         // Counts only cache misses, so each distinct colour is counted once.
         DistinctColorsResolved++;
@@ -76,7 +76,7 @@ public sealed class PaletteMatcher
     /// Uncached brute force, exposed because table building wants a colder
     /// loop.
     /// </summary>
-    public byte MatchExact(byte r, byte g, byte b)
+    public byte MatchUncached(byte r, byte g, byte b)
     {
         // The strict less-than keeps the lowest index among equally near entries.
         int bestIndex = 0;
@@ -130,9 +130,9 @@ public sealed class PaletteMatcher
         for (int i = 0; i < 256; i++)
         {
             var (r, g, b) = source[i];
-            // MatchExact is used so that 256 lookups neither allocate the 32 MB memo nor change
+            // MatchUncached is used so that 256 lookups neither allocate the 32 MB memo nor change
             // DistinctColorsResolved.
-            table[i] = MatchExact(r, g, b);
+            table[i] = MatchUncached(r, g, b);
         }
         return table;
     }
