@@ -83,11 +83,11 @@ public sealed class ActPalette
         // Walks down from 255 while the slot below repeats 255's colour. If slots 240 to 255 share
         // one colour, start is 240 and 16 slots are reserved. If every slot matches, start is 0
         // and nothing is usable.
-        const int floor = 255;
-        var r0 = rgb[floor * 3];
-        var g0 = rgb[floor * 3 + 1];
-        var b0 = rgb[floor * 3 + 2];
-        var start = floor;
+        const int last = 255;
+        var r0 = rgb[last * 3];
+        var g0 = rgb[last * 3 + 1];
+        var b0 = rgb[last * 3 + 2];
+        var start = last;
         while (start > 0)
         {
             var o = (start - 1) * 3;
