@@ -191,17 +191,17 @@ public static class BmpCodec
             throw new InvalidDataException("BMP palette runs past end of file.");
 
         // There are always 256 triples. Entries beyond the declared count stay zero.
-        var bgr = new byte[256 * 3];
-        int count = Math.Min(entries, 256);
+        var rgb = new byte[ActPalette.FileSize];
+        int count = Math.Min(entries, ActPalette.ColorCount);
         for (int i = 0; i < count; i++)
         {
             int p = offset + i * 4;
             // BMP palette entries are stored B,G,R,(reserved).
-            bgr[i * 3 + 0] = data[p + 2];
-            bgr[i * 3 + 1] = data[p + 1];
-            bgr[i * 3 + 2] = data[p + 0];
+            rgb[i * 3 + 0] = data[p + 2];
+            rgb[i * 3 + 1] = data[p + 1];
+            rgb[i * 3 + 2] = data[p + 0];
         }
-        return new ActPalette(bgr);
+        return new ActPalette(rgb);
     }
 
     // =========================================================================
