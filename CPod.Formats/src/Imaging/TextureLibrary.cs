@@ -240,7 +240,7 @@ public sealed class TextureLibrary : IDisposable
             PodEntry? actEntry = pod.Find(actPath);
             // Only a 768-byte ACT (256 RGB triples) is used. Any other size falls back to the
             // default palette.
-            ActPalette? palette = actEntry != null && actEntry.Size == 768
+            ActPalette? palette = actEntry != null && actEntry.Size == ActPalette.FileSize
                 ? new ActPalette(pod.Read(actEntry))
                 : _defaultPalette;
 

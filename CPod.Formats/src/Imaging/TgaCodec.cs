@@ -75,10 +75,10 @@ public sealed class TgaCodec : ITextureCodec
         {
             // Entry sizes round up to whole bytes: 15 or 16 bits take 2 bytes, 24 bits take 3.
             int entrySize = (mapDepth + 7) / 8;
-            var rgb = new byte[768];
+            var rgb = new byte[ActPalette.FileSize];
             // Entries landing past slot 255 are dropped. With mapStart 200 and mapLength 100, only
             // slots 200 to 255 are filled.
-            for (int i = 0; i < mapLength && mapStart + i < 256; i++)
+            for (int i = 0; i < mapLength && mapStart + i < ActPalette.ColorCount; i++)
             {
                 int at = offset + i * entrySize;
                 // A truncated map stops filling here and leaves later slots black. The pixel-data
