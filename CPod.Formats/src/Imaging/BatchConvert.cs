@@ -132,7 +132,7 @@ public static class BatchConverter
                         // Without a target palette, ToRawAct gets no palette and a limit of 256.
                         // Otherwise it uses the shared matcher.
                         var conv = matcher == null
-                            ? TextureConverter.ToRawAct(surface, (ActPalette?)null, ColorMetric.Euclidean, false, 256)
+                            ? TextureConverter.ToRawAct(surface, null, ColorMetric.Euclidean, false, TextureConverter.Mtm2ReservedStart)
                             : TextureConverter.ToRawAct(surface, matcher, false);
                         // The palette sits beside the image with the same base name, e.g.
                         // out\grass.raw and out\grass.act.
