@@ -126,8 +126,8 @@ public sealed class PaletteMatcher
     /// </summary>
     public byte[] BuildTranslationTable(ActPalette source)
     {
-        var table = new byte[256];
-        for (int i = 0; i < 256; i++)
+        var table = new byte[ActPalette.ColorCount];
+        for (int i = 0; i < ActPalette.ColorCount; i++)
         {
             var (r, g, b) = source[i];
             // MatchUncached is used so that 256 lookups neither allocate the 32 MB memo nor change

@@ -20,7 +20,7 @@ public static class WuQuantizer
     /// <summary>Quantizes a surface to at most <paramref name="maxColors"/>
     /// colors, returned as an <see cref="ActPalette"/>.</summary>
     public static ActPalette BuildPalette(Surface surface, int maxColors,
-        int reservedStart = 256)
+        int reservedStart = ActPalette.ColorCount)
     {
         if (surface.Format == SurfaceFormat.Indexed8)
         {
@@ -30,7 +30,7 @@ public static class WuQuantizer
         }
         // For example, 300 colors with reservedStart 240 gives 240. A value of 0 or less still
         // gives one color.
-        maxColors = Math.Clamp(maxColors, 1, Math.Min(reservedStart, 256));
+        maxColors = Math.Clamp(maxColors, 1, Math.Min(reservedStart, ActPalette.ColorCount));
 
         var weight = new long[Volume];
         var mr = new long[Volume];
