@@ -171,14 +171,14 @@ public static class WuQuantizer
 
             for (int g = 1; g <= Side; g++)
             {
-                long aw = 0, ar = 0, ag0 = 0, ab = 0; double am = 0;
+                long aw = 0, ar = 0, ag = 0, ab = 0; double am = 0;
                 for (int b = 1; b <= Side; b++)
                 {
                     int idx = Index(r, g, b);
-                    aw += weight[idx]; ar += mr[idx]; ag0 += mg[idx];
+                    aw += weight[idx]; ar += mr[idx]; ag += mg[idx];
                     ab += mb[idx]; am += moment[idx];
 
-                    area[b] += aw; areaR[b] += ar; areaG[b] += ag0;
+                    area[b] += aw; areaR[b] += ar; areaG[b] += ag;
                     areaB[b] += ab; areaM[b] += am;
 
                     int prev = Index(r - 1, g, b);
