@@ -20,7 +20,7 @@ public static class WuQuantizer
     /// <summary>Quantizes a surface to at most <paramref name="maxColors"/>
     /// colors, returned as an <see cref="ActPalette"/>.</summary>
     public static ActPalette BuildPalette(Surface surface, int maxColors,
-        int reservedStart = 256)
+        int reservedStart = ActPalette.ColorCount)
     {
         if (surface.Format == SurfaceFormat.Indexed8)
         {
@@ -30,7 +30,7 @@ public static class WuQuantizer
         }
         // For example, 300 colors with reservedStart 240 gives 240. A value of 0 or less still
         // gives one color.
-        maxColors = Math.Clamp(maxColors, 1, Math.Min(reservedStart, 256));
+        maxColors = Math.Clamp(maxColors, 1, Math.Min(reservedStart, ActPalette.ColorCount));
 
         var weight = new long[Volume];
         var mr = new long[Volume];
@@ -171,14 +171,14 @@ public static class WuQuantizer
 
             for (int g = 1; g <= Side; g++)
             {
-                long aw = 0, ar = 0, ag0 = 0, ab = 0; double am = 0;
+                long aw = 0, ar = 0, ag = 0, ab = 0; double am = 0;
                 for (int b = 1; b <= Side; b++)
                 {
                     int idx = Index(r, g, b);
-                    aw += weight[idx]; ar += mr[idx]; ag0 += mg[idx];
+                    aw += weight[idx]; ar += mr[idx]; ag += mg[idx];
                     ab += mb[idx]; am += moment[idx];
 
-                    area[b] += aw; areaR[b] += ar; areaG[b] += ag0;
+                    area[b] += aw; areaR[b] += ar; areaG[b] += ag;
                     areaB[b] += ab; areaM[b] += am;
 
                     int prev = Index(r - 1, g, b);
