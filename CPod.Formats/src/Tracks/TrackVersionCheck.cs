@@ -46,26 +46,26 @@ public static class TrackVersionCheck
                 continue;
             }
 
-            TrackVersion record0;
+            TrackVersion version;
             // A record that fails to parse produces no report, so the track is left out of the
             // list rather than flagged.
-            try { record0 = TrackVersion.Parse(archive.Read(record)); }
+            try { version = TrackVersion.Parse(archive.Read(record)); }
             catch { continue; }                  // an unreadable record is skipped
 
             (bool legacyFallback, bool hdTextures) = MeasureArt(archive);
             bool versionedExtension = PodContents.IsVersionedTrackPath(e.Path);
             var findings = new List<VersionFinding>();
 
-            if (record0.LegacyFallback != legacyFallback)
+            if (version.LegacyFallback != legacyFallback)
                 findings.Add(new(VersionIssue.LegacyFallbackWrong,
-                    record0.LegacyFallback
+                    version.LegacyFallback
                         ? "the record says the legacy .raw/.act pair was packed, but at least one HD "
                           + $"texture has no .raw sibling"
                         : "the record says HD only, but every HD texture has its legacy pair", "legacyFallback"));
 
-            if (record0.HdTextures != hdTextures)
+            if (version.HdTextures != hdTextures)
                 findings.Add(new(VersionIssue.HdTexturesWrong,
-                    record0.HdTextures ? $"the record claims a texture larger than {HdThreshold}px, and none is"
+                    version.HdTextures ? $"the record claims a texture larger than {HdThreshold}px, and none is"
                         : $"the pod has a texture larger than {HdThreshold}px and the record says none", "hdTextures"));
 
             // V6 track paths are exempt. Anywhere else the extension must match the record: HD-only
@@ -74,18 +74,18 @@ public static class TrackVersionCheck
             {
                 // This check uses the claimed flag, not the measured one, so a wrong record can
                 // also produce this finding.
-                if (!record0.LegacyFallback && !versionedExtension)
+                if (!version.LegacyFallback && !versionedExtension)
                     findings.Add(new(VersionIssue.ExtensionContradictsFallback,
                         "HD-only content must use a .SI2 situation file, or a 1998 install lists the "
                         + "track and renders it with no textures", "legacyFallback"));
-                else if (record0.LegacyFallback && versionedExtension)
+                else if (version.LegacyFallback && versionedExtension)
                     findings.Add(new(VersionIssue.ExtensionContradictsFallback,
                         "the legacy pair is packed, so a .SI2 situation file hides the track from "
                         + "engines that could render it fine", "legacyFallback"));
             }
 
             report.Add(new(e.Path, recordPath, true, legacyFallback, hdTextures,
-                record0.LegacyFallback, record0.HdTextures, versionedExtension, findings));
+                version.LegacyFallback, version.HdTextures, versionedExtension, findings));
         }
         return report;
     }
