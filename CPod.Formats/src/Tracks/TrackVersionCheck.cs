@@ -137,14 +137,14 @@ public static class TrackVersionCheck
         // The passed record is changed in place, and the bytes are taken from it after both edits.
         if (record.LegacyFallback != report.ActualLegacyFallback)
         {
-            record.Set("legacyFallback", report.ActualLegacyFallback);
+            record.Set(TrackVersion.LegacyFallbackKey, report.ActualLegacyFallback);
             // Entries read like "legacyFallback=0".
-            changed.Add($"{"legacyFallback"}={(report.ActualLegacyFallback ? 1 : 0)}");
+            changed.Add($"{TrackVersion.LegacyFallbackKey}={(report.ActualLegacyFallback ? 1 : 0)}");
         }
         if (record.HdTextures != report.ActualHdTextures)
         {
-            record.Set("hdTextures", report.ActualHdTextures);
-            changed.Add($"{"hdTextures"}={(report.ActualHdTextures ? 1 : 0)}");
+            record.Set(TrackVersion.HdTexturesKey, report.ActualHdTextures);
+            changed.Add($"{TrackVersion.HdTexturesKey}={(report.ActualHdTextures ? 1 : 0)}");
         }
         return (record.ToBytes(), changed);
     }
