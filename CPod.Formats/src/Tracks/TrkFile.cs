@@ -123,11 +123,10 @@ public sealed class TrkFile
                     // This is the index of the value line, not the label. If several truckName
                     // labels appear, the last one wins.
                     TruckNameLineIndex = i + 1;
-                    string t = label.Trim();
                     // "ACME truckName" gives "ACME".
-                    Signature = t.Length <= "truckName".Length
+                    Signature = label.Length <= "truckName".Length
                         ? ""
-                        : t[..^"truckName".Length].Trim();
+                        : label[..^"truckName".Length].Trim();
                     // The loop's own increment then skips the value, so a value that happens to
                     // read like a label is never taken as one.
                     i++;
