@@ -227,7 +227,7 @@ public sealed class TrkFile
     public byte[] ToBytes() => Encoding.Latin1.GetBytes(ToText());
 
     /// <summary>Label/value pairs describing the .TRK, for display.</summary>
-    public IEnumerable<(string Rule, string Value)> Summary()
+    public IEnumerable<(string Label, string Value)> Summary()
     {
         if (!string.IsNullOrEmpty(TruckName)) yield return ("Truck", TruckName);
         if (!string.IsNullOrEmpty(TruckModelBaseName)) yield return ("Body model", TruckModelBaseName);
