@@ -111,8 +111,8 @@ public static class TruckPod
             {
                 // v2/v3 name one model per wheel position.
                 string[] positions = version == 3
-                    ? ["16fl", "16fr", "16rl", "16rr"]
-                    : ["16l", "16r", "10l", "10r", "08l", "08r"];
+                    ? WheelsV3
+                    : WheelsV2;
                 // The base name loses its extension and Model adds ".bin": "tire.bin" gives
                 // tire16fl.bin, tire16fr.bin and so on.
                 foreach (string position in positions)
