@@ -78,17 +78,17 @@ public static class TruckPod
         string? tmb = trk.TruckModelBaseName;
         if (tmb?.Length > 0)
         {
-            string stem3 = Path.GetFileNameWithoutExtension(tmb);
+            string stem = Path.GetFileNameWithoutExtension(tmb);
             // With DetailLevels at 3 this tries suffixes 1 then 0, so "truck.bin" looks for
             // truck1.bin and truck0.bin.
             for (int lod = DetailLevels - 2; lod >= 0; lod--)
             {
-                string cand = $"{stem3}{lod}.bin";
+                string cand = $"{stem}{lod}.bin";
                 // When the full name is absent and the stem is longer than seven characters, a
                 // seven-character stem plus the digit is tried: "monstertruck" gives monster1.bin.
-                if (!File.Exists(Path.Combine(root, "MODELS", cand)) && stem3.Length > 7)
+                if (!File.Exists(Path.Combine(root, "MODELS", cand)) && stem.Length > 7)
                 {
-                    string alt = stem3[..7] + lod + ".bin";
+                    string alt = stem[..7] + lod + ".bin";
                     if (File.Exists(Path.Combine(root, "MODELS", alt))) cand = alt;
                 }
                 // Only detail levels found on disk are listed; an absent one is never reported as
