@@ -144,12 +144,12 @@ public static class TruckPod
         }
 
         // The interior, named by the truck's Cockpit section.
-        string? cock = trk.CockpitName;
+        string? cockpit = trk.CockpitName;
         // This runs before the model scans below, so cockpit models also get their textures and
         // .SRF files listed.
-        if (cock != null)
+        if (cockpit != null)
         {
-            string podPath = @"DATA\" + cock;
+            string podPath = @"DATA\" + cockpit;
             Add(podPath, "the truck's Cockpit section", files, seen, root);
 
             // What that file opens belongs to the manifest too: its models, per mount.
@@ -160,7 +160,7 @@ public static class TruckPod
             {
                 var layout = Cockpit.CptLayout.Parse(File.ReadAllBytes(disk));
                 foreach ((string mount, string bin) in layout.Models())
-                    Model(bin, $"cockpit {mount}, named by {cock}");
+                    Model(bin, $"cockpit {mount}, named by {cockpit}");
             }
         }
 
