@@ -272,10 +272,10 @@ public static class TruckPod
         // All of .PNG, .TGA and .RAW that exist are packed, each under the same reason.
         foreach (string e in TextureExtensions)
         {
-            string folded = @"ART\" + stem + e;
-            if (File.Exists(Path.Combine(root, folded)))
+            string podPath = @"ART\" + stem + e;
+            if (File.Exists(Path.Combine(root, podPath)))
             {
-                Add(folded, why, files, seen, root);
+                Add(podPath, why, files, seen, root);
                 found = true;
             }
         }
@@ -293,9 +293,9 @@ public static class TruckPod
         foreach (string suffix in Naming.NameLimits.CompanionSuffixes)
             foreach (string e in TextureExtensions)
             {
-                var xform = @"ART\" + stem + suffix + e;
-                if (File.Exists(Path.Combine(root, xform)))
-                    Add(xform, $"{suffix} map for {stem}", files, seen, root);
+                var podPath = @"ART\" + stem + suffix + e;
+                if (File.Exists(Path.Combine(root, podPath)))
+                    Add(podPath, $"{suffix} map for {stem}", files, seen, root);
             }
     }
 }
