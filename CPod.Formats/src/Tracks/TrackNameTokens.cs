@@ -62,7 +62,7 @@ public static class TrackNameTokens
 		var lines = TextMode(bytes).Split('\n');
 		var issues = new List<Naming.NameLimitIssue>();
 
-		string Trim(int i) => i < lines.Length ? lines[i] : "";
+		string LineAt(int i) => i < lines.Length ? lines[i] : "";
 		void Value(int line, string field, int limit, int retailLimit = 0)
 		{
 			// Each value reports at most one issue: empty, then inner whitespace, then length; the
@@ -93,7 +93,7 @@ public static class TrackNameTokens
 
 		// the header labels are read positionally, so an overlong line makes
 		// every later line start inside another line's text
-		if (Trim(1).StartsWith('!'))
+		if (LineAt(1).StartsWith('!'))
 		{
 			void Slot(int line)
 			{
@@ -110,10 +110,10 @@ public static class TrackNameTokens
 			foreach (var slot in new[] { 1, 3, 5, 7, 9, 11, 13, 15, 17 }) { Slot(slot); }
 			foreach (var (line, field) in new[] { (2, "trackName"), (4, "trackLocale") })
 			{
-				if (Trim(line).Length > TrackNameTokens.LineRead)
+				if (LineAt(line).Length > TrackNameTokens.LineRead)
 				{
-					issues.Add(new(podPath, Trim(line), Naming.NameRole.TrackFieldTooLong,
-						Trim(line).Length, TrackNameTokens.LineRead, field));
+					issues.Add(new(podPath, LineAt(line), Naming.NameRole.TrackFieldTooLong,
+						LineAt(line).Length, TrackNameTokens.LineRead, field));
 				}
 			}
 
@@ -138,14 +138,14 @@ public static class TrackNameTokens
 			{
 				// The count comes from the next non-blank line; a count that is not a number
 				// leaves no vehicle records checked.
-				vehicles = int.TryParse(Trim(NextNonBlank(lines, i)).Trim(), out var n) ? n : 0;
+				vehicles = int.TryParse(LineAt(NextNonBlank(lines, i)).Trim(), out var n) ? n : 0;
 			}
 			else if (vehicles > 0 && IsStarRow(line))
 			{
 				--vehicles;
 				// A record whose first line is "body" carries no truck file; otherwise the name is
 				// the next non-blank line after that first line.
-				if (Trim(i + 1) != "body")
+				if (LineAt(i + 1) != "body")
 				{
 					Value(NextNonBlank(lines, i + 1), "truckFile", TrackNameTokens.ModelField, TrackNameTokens.RetailModel);
 				}
@@ -200,8 +200,8 @@ public static class TrackNameTokens
 		{
 			// a leading '!' line means the record carries extra fields and the
 			// model name is the last of six
-			var shifted = Trim(label).StartsWith('!');
-			var fields = Trim(shifted ? label + 1 : NextNonBlank(lines, label))
+			var shifted = LineAt(label).StartsWith('!');
+			var fields = LineAt(shifted ? label + 1 : NextNonBlank(lines, label))
 				.Trim(' ', '\t').Split(',', shifted ? 6 : 2);
 			if (fields.Length < (shifted ? 6 : 2)) { return; }
 			var name = fields[^1];
@@ -229,7 +229,7 @@ public static class TrackNameTokens
 	static int NextNonBlank(string[] lines, int after)
 	{
 		var i = after + 1;
-		// Returns lines.Length when only blank lines follow; Value then skips it and Trim reads it
+		// Returns lines.Length when only blank lines follow; Value then skips it and LineAt reads it
 		// as "".
 		while (i < lines.Length && lines[i].Trim(' ', '\t').Length == 0) { ++i; }
 		return i;
