@@ -45,7 +45,7 @@ public sealed record NameLimitIssue(
             NameRole.TrackFieldTooLong =>
                 $"{Where}: {Field} \"{Name}\" is {Actual} characters; the game reads {Limit} and the cut name "
                 + "is a different file.",
-            NameRole.TrackFieldSpace when Limit == -1 =>
+            NameRole.TrackFieldSpace when Limit == TrackNameTokens.NoShift =>
                 $"{Where}: {Field} \"{Name}\" contains a space. The game ends the name at it, so it names "
                 + "a different file.",
             NameRole.TrackFieldSpace when Field == "stadium model" =>
