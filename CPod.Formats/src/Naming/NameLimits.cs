@@ -303,11 +303,11 @@ public static class NameLimits
 
     private static void InspectAnimation(PodArchive archive, PodEntry entry, List<NameLimitIssue> issues)
     {
-        AniFile reference;
+        AniFile ani;
         try
         {
             // A read or parse failure here produces no issue for the entry, just as for a truck.
-            reference = AniFile.Parse(archive.Read(entry));
+            ani = AniFile.Parse(archive.Read(entry));
         }
         catch (Exception)
         {
@@ -316,7 +316,7 @@ public static class NameLimits
 
         // Each record is judged on its own. A record declaring 10 frames gets one frame-count
         // issue, plus one issue per overlong name.
-        foreach (var record in reference.Entries)
+        foreach (var record in ani.Entries)
         {
             // The engine keeps eight frames; the base name and every frame name are held to AnimationName.
             if (record.FrameCount > 8)
