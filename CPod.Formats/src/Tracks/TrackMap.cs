@@ -112,7 +112,7 @@ public static class TrackMap
 
 		// every leg, joined to the start of the next; on a course that closes
 		// into a lap the last leg is joined back to the first
-		var widenDraw = ClosesIntoLap(sit);
+		var closesIntoLap = ClosesIntoLap(sit);
 		for (var i = 0; i < sit.Course.Count; ++i)
 		{
 			var leg = sit.Course[i];
@@ -120,7 +120,7 @@ public static class TrackMap
 			var (x1, y1) = Project(leg.End);
 			DrawLine(surface, x0, y0, x1, y1, style.Course);
 			var last = i + 1 == sit.Course.Count;
-			if (last && !widenDraw) { continue; }
+			if (last && !closesIntoLap) { continue; }
 			// On the last leg of a lap the join wraps to leg 0.
 			var next = sit.Course[last ? 0 : i + 1];
 			var (x2, y2) = Project(next.Start);
