@@ -151,7 +151,7 @@ public sealed class BinModel
             }
             var op = (MrglOp)raw;
             OpCounts[op] = OpCounts.GetValueOrDefault(op) + 1;
-            if (raw == 0)
+            if (op == MrglOp.Eol)
             {
                 Complete = true;
                 ParseNote = $"{Vertices.Count} vertices, {Faces.Count} faces, {TextureNames.Count} texture(s); reached EOL at byte {pos:N0}.";
