@@ -261,7 +261,7 @@ public sealed class BinModel
                     problem = $"point count {Field(2)} does not fit in the {data.Length - pos} bytes that remain";
                     return -1;
                 }
-                return 12 + Field(2) * 12;
+                return 12 + Field(2) * PointSize;
             case MrglOp.Tlist:
                 if (!Room(3)) { problem = "truncated header"; return -1; }
                 return 12 + Field(2) * 8;
@@ -423,7 +423,7 @@ public sealed class BinModel
         while (target.Count < start + count) target.Add(default);
         for (int i = 0; i < count; i++)
         {
-            int at = pos + 12 + i * 12; // The points follow the three-int header.
+            int at = pos + 12 + i * PointSize; // The points follow the three-int header.
             target[start + i] = new Vec3(
                 BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at)),
                 BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at + 4)),
