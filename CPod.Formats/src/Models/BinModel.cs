@@ -273,7 +273,7 @@ public sealed class BinModel
                 return 8 + Field(1) * 4;
             case MrglOp.TextureCycle:
                 if (!Room(3)) { problem = "truncated header"; return -1; }
-                return 28 + Field(2) * 32;
+                return 28 + Field(2) * TextureCycleStride;
             case MrglOp.KeyFrame:
                 return 344;
             case MrglOp.KeyFrame64:
@@ -325,10 +325,10 @@ public sealed class BinModel
                 // Each 32-byte row holds a 16-byte texture name and a 16-byte transition name.
                 for (int i = 0; i < frames; i++)
                 {
-                    int at = pos + 28 + i * 32;
-                    if (at + 32 > data.Length) break;
+                    int at = pos + 28 + i * TextureCycleStride;
+                    if (at + TextureCycleStride > data.Length) break;
                     string frame = ReadAsciiZ(data.AsSpan(at, MaxTextureNameLength + 1));
-                    string transition = ReadAsciiZ(data.AsSpan(at + 16, MaxTextureNameLength + 1));
+                    string transition = ReadAsciiZ(data.AsSpan(at + TextureCycleNameFieldSize, MaxTextureNameLength + 1));
                     frameList.Add(new TextureCycleFrame(frame, transition));
                     _textureReferences.Add(
                         new TextureReference(frame, pos, at, Field(1), MaxTextureNameLength + 1, i));
