@@ -289,7 +289,7 @@ public sealed class BinModel
                 if (!Room(2)) { problem = "truncated facet header"; return -1; }
                 int corners = Field(1);
                 if (corners is < 1 or > 64) { problem = $"corner count {corners} is out of range"; return -1; }
-                return 24 + corners * (IsTextureMapped(op) ? 3 : 1) * 4;
+                return FacetHeader + corners * (IsTextureMapped(op) ? 3 : 1) * 4;
         }
     }
 
@@ -444,7 +444,7 @@ public sealed class BinModel
         (int U, int V)[]? tex = textured ? new (int, int)[count] : null;
         for (int i = 0; i < count; i++)
         {
-            int at = pos + 24 + i * (textured ? 12 : 4);
+            int at = pos + FacetHeader + i * (textured ? 12 : 4);
             indices[i] = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at));
             if (textured)
                 tex![i] = (BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at + 4)),
