@@ -28,7 +28,7 @@ public sealed record TxvV6(
         var cells = 256;
         int step = 128, @base = 0;
         string? bad = null, map = null;
-        bool any = false, layout = false;
+        bool any = false, stepOrBase = false;
 
         // A key that is present counts toward AnyV6Key even when its value is rejected.
         if (record[WorldCellsKey] is { } rawCells)
@@ -43,7 +43,7 @@ public sealed record TxvV6(
 
         if (record[StepKey] is { } rawStep)
         {
-            any = layout = true;
+            any = stepOrBase = true;
             // Step must be a power of two from 1 to 128, so 64 passes and 96 fails.
             if (WholeInt(rawStep) is { } s && s is >= 1 and <= 128 && (s & (s - 1)) == 0) step = s;
             else bad ??= StepKey;
@@ -51,7 +51,7 @@ public sealed record TxvV6(
 
         if (record[BaseKey] is { } rawBase)
         {
-            any = layout = true;
+            any = stepOrBase = true;
             // Base runs 0..32767.
             if (WholeInt(rawBase) is { } b && b is >= 0 and <= 32767) @base = b;
             else bad ??= BaseKey;
@@ -62,7 +62,7 @@ public sealed record TxvV6(
 
         // BadKey holds the first failure in the order worldCells, step, base. The height-map check
         // runs only when none of those failed.
-        return new TxvV6(record.FormatVersion, cells, map, step, @base, any, layout, bad);
+        return new TxvV6(record.FormatVersion, cells, map, step, @base, any, stepOrBase, bad);
     }
 
     /// <summary>
