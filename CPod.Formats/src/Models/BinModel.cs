@@ -151,7 +151,7 @@ public sealed class BinModel
             }
             var op = (MrglOp)raw;
             OpCounts[op] = OpCounts.GetValueOrDefault(op) + 1;
-            if (raw == 0)
+            if (op == MrglOp.Eol)
             {
                 Complete = true;
                 ParseNote = $"{Vertices.Count} vertices, {Faces.Count} faces, {TextureNames.Count} texture(s); reached EOL at byte {pos:N0}.";
@@ -261,7 +261,7 @@ public sealed class BinModel
                     problem = $"point count {Field(2)} does not fit in the {data.Length - pos} bytes that remain";
                     return -1;
                 }
-                return 12 + Field(2) * 12;
+                return 12 + Field(2) * PointSize;
             case MrglOp.Tlist:
                 if (!Room(3)) { problem = "truncated header"; return -1; }
                 return 12 + Field(2) * 8;
@@ -273,7 +273,7 @@ public sealed class BinModel
                 return 8 + Field(1) * 4;
             case MrglOp.TextureCycle:
                 if (!Room(3)) { problem = "truncated header"; return -1; }
-                return 28 + Field(2) * 32;
+                return 28 + Field(2) * TextureCycleStride;
             case MrglOp.KeyFrame:
                 return 344;
             case MrglOp.KeyFrame64:
@@ -289,7 +289,7 @@ public sealed class BinModel
                 if (!Room(2)) { problem = "truncated facet header"; return -1; }
                 int corners = Field(1);
                 if (corners is < 1 or > 64) { problem = $"corner count {corners} is out of range"; return -1; }
-                return 24 + corners * (IsTextureMapped(op) ? 3 : 1) * 4;
+                return FacetHeader + corners * (IsTextureMapped(op) ? 3 : 1) * 4;
         }
     }
 
@@ -325,10 +325,10 @@ public sealed class BinModel
                 // Each 32-byte row holds a 16-byte texture name and a 16-byte transition name.
                 for (int i = 0; i < frames; i++)
                 {
-                    int at = pos + 28 + i * 32;
-                    if (at + 32 > data.Length) break;
+                    int at = pos + 28 + i * TextureCycleStride;
+                    if (at + TextureCycleStride > data.Length) break;
                     string frame = ReadAsciiZ(data.AsSpan(at, MaxTextureNameLength + 1));
-                    string transition = ReadAsciiZ(data.AsSpan(at + 16, MaxTextureNameLength + 1));
+                    string transition = ReadAsciiZ(data.AsSpan(at + TextureCycleNameFieldSize, MaxTextureNameLength + 1));
                     frameList.Add(new TextureCycleFrame(frame, transition));
                     _textureReferences.Add(
                         new TextureReference(frame, pos, at, Field(1), MaxTextureNameLength + 1, i));
@@ -423,7 +423,7 @@ public sealed class BinModel
         while (target.Count < start + count) target.Add(default);
         for (int i = 0; i < count; i++)
         {
-            int at = pos + 12 + i * 12; // The points follow the three-int header.
+            int at = pos + 12 + i * PointSize; // The points follow the three-int header.
             target[start + i] = new Vec3(
                 BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at)),
                 BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at + 4)),
@@ -444,7 +444,7 @@ public sealed class BinModel
         (int U, int V)[]? tex = textured ? new (int, int)[count] : null;
         for (int i = 0; i < count; i++)
         {
-            int at = pos + 24 + i * (textured ? 12 : 4);
+            int at = pos + FacetHeader + i * (textured ? 12 : 4);
             indices[i] = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at));
             if (textured)
                 tex![i] = (BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(at + 4)),

@@ -78,17 +78,17 @@ public static class TruckPod
         string? tmb = trk.TruckModelBaseName;
         if (tmb?.Length > 0)
         {
-            string stem3 = Path.GetFileNameWithoutExtension(tmb);
+            string stem = Path.GetFileNameWithoutExtension(tmb);
             // With DetailLevels at 3 this tries suffixes 1 then 0, so "truck.bin" looks for
             // truck1.bin and truck0.bin.
             for (int lod = DetailLevels - 2; lod >= 0; lod--)
             {
-                string cand = $"{stem3}{lod}.bin";
+                string cand = $"{stem}{lod}.bin";
                 // When the full name is absent and the stem is longer than seven characters, a
                 // seven-character stem plus the digit is tried: "monstertruck" gives monster1.bin.
-                if (!File.Exists(Path.Combine(root, "MODELS", cand)) && stem3.Length > 7)
+                if (!File.Exists(Path.Combine(root, "MODELS", cand)) && stem.Length > 7)
                 {
-                    string alt = stem3[..7] + lod + ".bin";
+                    string alt = stem[..7] + lod + ".bin";
                     if (File.Exists(Path.Combine(root, "MODELS", alt))) cand = alt;
                 }
                 // Only detail levels found on disk are listed; an absent one is never reported as
@@ -111,8 +111,8 @@ public static class TruckPod
             {
                 // v2/v3 name one model per wheel position.
                 string[] positions = version == 3
-                    ? ["16fl", "16fr", "16rl", "16rr"]
-                    : ["16l", "16r", "10l", "10r", "08l", "08r"];
+                    ? WheelsV3
+                    : WheelsV2;
                 // The base name loses its extension and Model adds ".bin": "tire.bin" gives
                 // tire16fl.bin, tire16fr.bin and so on.
                 foreach (string position in positions)
@@ -144,12 +144,12 @@ public static class TruckPod
         }
 
         // The interior, named by the truck's Cockpit section.
-        string? cock = trk.CockpitName;
+        string? cockpit = trk.CockpitName;
         // This runs before the model scans below, so cockpit models also get their textures and
         // .SRF files listed.
-        if (cock != null)
+        if (cockpit != null)
         {
-            string podPath = @"DATA\" + cock;
+            string podPath = @"DATA\" + cockpit;
             Add(podPath, "the truck's Cockpit section", files, seen, root);
 
             // What that file opens belongs to the manifest too: its models, per mount.
@@ -160,7 +160,7 @@ public static class TruckPod
             {
                 var layout = Cockpit.CptLayout.Parse(File.ReadAllBytes(disk));
                 foreach ((string mount, string bin) in layout.Models())
-                    Model(bin, $"cockpit {mount}, named by {cock}");
+                    Model(bin, $"cockpit {mount}, named by {cockpit}");
             }
         }
 
@@ -272,10 +272,10 @@ public static class TruckPod
         // All of .PNG, .TGA and .RAW that exist are packed, each under the same reason.
         foreach (string e in TextureExtensions)
         {
-            string folded = @"ART\" + stem + e;
-            if (File.Exists(Path.Combine(root, folded)))
+            string podPath = @"ART\" + stem + e;
+            if (File.Exists(Path.Combine(root, podPath)))
             {
-                Add(folded, why, files, seen, root);
+                Add(podPath, why, files, seen, root);
                 found = true;
             }
         }
@@ -293,9 +293,9 @@ public static class TruckPod
         foreach (string suffix in Naming.NameLimits.CompanionSuffixes)
             foreach (string e in TextureExtensions)
             {
-                var xform = @"ART\" + stem + suffix + e;
-                if (File.Exists(Path.Combine(root, xform)))
-                    Add(xform, $"{suffix} map for {stem}", files, seen, root);
+                var podPath = @"ART\" + stem + suffix + e;
+                if (File.Exists(Path.Combine(root, podPath)))
+                    Add(podPath, $"{suffix} map for {stem}", files, seen, root);
             }
     }
 }
