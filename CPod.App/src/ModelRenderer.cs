@@ -223,12 +223,12 @@ public sealed class ModelRenderer
             double x = v.X - cx, y = v.Y - cy, z = -(v.Z - cz);
 
             double x1 = x * cosY + z * sinY;
-            double y1 = -x * sinY + z * cosY;
-            double x2 = y * cosP - y1 * sinP;
-            double z2 = y * sinP + y1 * cosP;
+            double z1 = -x * sinY + z * cosY;
+            double y2 = y * cosP - z1 * sinP;
+            double z2 = y * sinP + z1 * cosP;
 
-            // Screen Y subtracts, so positive X2 points up. Z2 is kept only for depth.
-            _projected[i] = (width / 2.0 + x1 * scale, height / 2.0 - x2 * scale, z2);
+            // Screen Y subtracts, so positive Y2 points up. Z2 is kept only for depth.
+            _projected[i] = (width / 2.0 + x1 * scale, height / 2.0 - y2 * scale, z2);
         }
     }
 
