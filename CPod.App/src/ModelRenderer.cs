@@ -196,7 +196,7 @@ public sealed class ModelRenderer
 
         _preparedTextures = new Dictionary<string, Surface>(textures.Count, StringComparer.OrdinalIgnoreCase);
         foreach (var (name, surface) in textures)
-            _preparedTextures[name] = surface.Format == default(SurfaceFormat) ? surface.ToBgr24() : surface;
+            _preparedTextures[name] = surface.Format == SurfaceFormat.Indexed8 ? surface.ToBgr24() : surface;
     }
 
     private void Project(BinModel model, int width, int height, double yaw, double pitch)
