@@ -10,18 +10,18 @@ namespace CPod.App;
 /// </summary>
 public sealed class PodZipForm : Form
 {
-    /// <summary>
-    /// Null until LoadIndex succeeds. While null, every action except Locate is disabled.
-    /// </summary>
     private readonly AppSettings _settings;
     private readonly PodArchive _archive;
 
     /// <summary>
-    /// A null _verification means entries are matched by path only. Once set, Identical/Modified
-    /// counts replace the path-only estimate everywhere.
+    /// Null until LoadIndex succeeds. While null, every action except Locate is disabled.
     /// </summary>
     private StockFileIndex? _index;
     private PodZipEstimate? _estimate;
+    /// <summary>
+    /// A null _verification means entries are matched by path only. Once set, Identical/Modified
+    /// counts replace the path-only estimate everywhere.
+    /// </summary>
     private StockVerification? _verification;
     /// <summary>
     /// Set together with _verification in VerifyAsync, so code that checks _verification can treat
