@@ -81,14 +81,14 @@ public sealed class PodZipForm : Form
                 return;
             }
 
-            PodEntry k = _stock[e.ItemIndex];
+            PodEntry entry = _stock[e.ItemIndex];
             // Before verification no path counts as modified and the "vs. game" column stays
             // blank.
-            bool modified = _modifiedPaths?.Contains(k.Path) ?? false;
+            bool modified = _modifiedPaths?.Contains(entry.Path) ?? false;
             e.Item = new ListViewItem(new[]
             {
-                k.Path,
-                k.Size.ToString("N0"),
+                entry.Path,
+                entry.Size.ToString("N0"),
                 _verification == null ? "" : modified ? "REPLACED" : "identical"
             });
             if (modified) e.Item.ForeColor = Color.Firebrick;
