@@ -19,6 +19,10 @@ public sealed class AddFolderForm : Form
     private const string NoFolder = "(no folder)";
 
     /// <summary>The payload folder — blank for root.</summary>
+    /// <remarks>
+    /// Folder trims a custom entry, strips outer slashes and turns '/' into '\': " /ART/Sub/ "
+    /// gives "ART\Sub".
+    /// </remarks>
     public string Folder =>
         _custom.Checked
             ? _other.Text.Trim().Trim('\\', '/').Replace('/', '\\')
@@ -27,10 +31,6 @@ public sealed class AddFolderForm : Form
     /// <summary>Whether the caller should remember this choice.</summary>
     public bool StopAsking => _dontAsk.Checked;
 
-    /// <summary>
-    /// Folder trims a custom entry, strips outer slashes and turns '/' into '\': " /ART/Sub/ "
-    /// gives "ART\Sub".
-    /// </summary>
     private readonly ListBox _list = new();
     private readonly TextBox _other = new();
     private readonly RadioButton _pick = new();
