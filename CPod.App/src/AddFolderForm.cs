@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using CPod.Formats.Pod;
 
 namespace CPod.App;
 
@@ -134,7 +135,7 @@ public sealed class AddFolderForm : Form
         string first = Example(_files[0]);
         // The limit counts folder, separator and name together: "MODELS\" uses 7 characters,
         // leaving 24 for the file name.
-        int tooLong = _files.Count(f => Example(f).Length > 31);
+        int tooLong = _files.Count(f => Example(f).Length > Pod1Format.MaxPath);
         _preview.Text = "e.g. " + first + (_files.Count > 1 ? $"  (+{_files.Count - 1} more)" : "")
             + (tooLong > 0 ? $"\n⚠ {tooLong} would be over the 31-character pod limit and will not be added" : "");
         _preview.ForeColor = tooLong > 0 ? Color.FromArgb(180, 90, 0) : SystemColors.GrayText;
