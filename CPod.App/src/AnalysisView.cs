@@ -216,7 +216,7 @@ public sealed class AnalysisView : UserControl
             $"{r.PodCount:N0} pods in load order — {r.EnabledPods:N0} enabled" +
             (r.MissingPods > 0 ? $", {r.MissingPods:N0} MISSING" : "") +
             (r.UnreadablePods > 0 ? $", {r.UnreadablePods:N0} unreadable" : "") +
-            (r.EnabledPods > 500 ? "  •  ⚠ OVER THE GAME'S LIMIT of 500 — it will not start" : "") +
+            (r.EnabledPods > PodIniAnalysis.MaxMountedPods ? "  •  ⚠ OVER THE GAME'S LIMIT of 500 — it will not start" : "") +
             $"\n{r.TotalFiles:N0} files  •  {MB(r.TotalBytes)}  •  " +
             $"{r.EnabledTracks:N0} of {r.Tracks:N0} tracks and {r.EnabledTrucks:N0} of {r.Trucks:N0} trucks enabled\n" +
             (haveStockList ? $"{MB(r.StockBytes)} is stock content PodZip could strip  •  "
