@@ -52,7 +52,7 @@ public static class ShellIntegration
         return Path.Combine(folder, AppName + ".lnk");
     }
 
-    // The assembly name, not a string literal — so the shortcut "C-POD26" tracks a rename.
+    // The assembly name, not a string literal — so the shortcut tracks a rename. "C-POD26" only if it has none.
     private static string AppName =>
         Assembly.GetExecutingAssembly().GetName().Name ?? "C-POD26";
 
