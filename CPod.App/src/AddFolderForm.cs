@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using CPod.Formats.Pod;
 
 namespace CPod.App;
 
@@ -19,6 +20,10 @@ public sealed class AddFolderForm : Form
     private const string NoFolder = "(no folder)";
 
     /// <summary>The payload folder — blank for root.</summary>
+    /// <remarks>
+    /// Folder trims a custom entry, strips outer slashes and turns '/' into '\': " /ART/Sub/ "
+    /// gives "ART\Sub".
+    /// </remarks>
     public string Folder =>
         _custom.Checked
             ? _other.Text.Trim().Trim('\\', '/').Replace('/', '\\')
@@ -27,10 +32,6 @@ public sealed class AddFolderForm : Form
     /// <summary>Whether the caller should remember this choice.</summary>
     public bool StopAsking => _dontAsk.Checked;
 
-    /// <summary>
-    /// Folder trims a custom entry, strips outer slashes and turns '/' into '\': " /ART/Sub/ "
-    /// gives "ART\Sub".
-    /// </summary>
     private readonly ListBox _list = new();
     private readonly TextBox _other = new();
     private readonly RadioButton _pick = new();
@@ -134,7 +135,7 @@ public sealed class AddFolderForm : Form
         string first = Example(_files[0]);
         // The limit counts folder, separator and name together: "MODELS\" uses 7 characters,
         // leaving 24 for the file name.
-        int tooLong = _files.Count(f => Example(f).Length > 31);
+        int tooLong = _files.Count(f => Example(f).Length > Pod1Format.MaxPath);
         _preview.Text = "e.g. " + first + (_files.Count > 1 ? $"  (+{_files.Count - 1} more)" : "")
             + (tooLong > 0 ? $"\n⚠ {tooLong} would be over the 31-character pod limit and will not be added" : "");
         _preview.ForeColor = tooLong > 0 ? Color.FromArgb(180, 90, 0) : SystemColors.GrayText;
