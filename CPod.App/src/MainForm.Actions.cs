@@ -39,7 +39,7 @@ namespace CPod.App
       var bytes = _archive!.Read( entry );
       // An .ACT palette is 256 colours of 3 bytes, 768 bytes in all; any other size is reported,
       // not drawn.
-      if ( bytes.Length != 768 )
+      if ( bytes.Length != ActPalette.FileSize )
       {
         _imageInfo.Text = $"{entry.Path} — expected 768 bytes, found {bytes.Length:N0}.";
         _image.Image = null;
@@ -53,7 +53,7 @@ namespace CPod.App
       var pixels = new byte[ 384 * 384 * 3 ];
       var surface = new Surface( 384, 384, SurfaceFormat.Bgr24, pixels );
 
-      for ( int j = 0; j < 256; j++ )
+      for ( int j = 0; j < ActPalette.ColorCount; j++ )
       {
         var (r, g, b) = palette[ j ];
         // For example, index 37 lands in column 5, row 2, at pixel (120, 48).
@@ -74,7 +74,7 @@ namespace CPod.App
 
       // A ReservedStart of 256 means no index is reserved, since indices run 0 to 255.
       _imageInfo.Text = $"{entry.Path}\n{palette.DistinctColorCount} distinct colours  •  " +
-                        ( palette.ReservedStart < 256
+                        ( palette.ReservedStart < ActPalette.ColorCount
                             ? $"indices {palette.ReservedStart}-255 are a reserved block (MTM2 owns these)"
                             : "no reserved block detected" );
       _tabs.SelectedIndex = 0;
@@ -88,7 +88,7 @@ namespace CPod.App
 
       // The sibling is used only when it is exactly 768 bytes; otherwise the default file is
       // tried.
-      if ( fromPod is { Size: 768 } )
+      if ( fromPod is { Size: ActPalette.FileSize } )
         return new ActPalette( _archive.Read( fromPod ) );
 
       var external = _settings.DefaultActPath;
@@ -104,7 +104,7 @@ namespace CPod.App
     private string PaletteSourceLabel( PodEntry entry )
     {
       var sibling = System.IO.Path.ChangeExtension( entry.Path, ".ACT" );
-      if ( _archive!.Find( sibling ) is { Size: 768 } ) return sibling;
+      if ( _archive!.Find( sibling ) is { Size: ActPalette.FileSize } ) return sibling;
 
       var external = _settings.DefaultActPath;
       if ( external is not null && System.IO.File.Exists( external ) )
@@ -120,7 +120,7 @@ namespace CPod.App
       var pixels = new byte[ 384 * 384 * 3 ];
       // This uses the same 384 by 384 layout as ShowPalette: 16 cells of 24 pixels a side.
       var surface = new Surface( 384, 384, SurfaceFormat.Bgr24, pixels );
-      for ( int j = 0; j < 256; j++ )
+      for ( int j = 0; j < ActPalette.ColorCount; j++ )
       {
         var (r, g, b) = palette[ j ];
         int x0 = ( j % 16 ) * cell,  y0 = ( j / 16 ) * cell;
@@ -143,8 +143,8 @@ namespace CPod.App
     /// <summary>A 256-level grey ramp.</summary>
     private static ActPalette Grayscale()
     {
-      var grey = new byte[ 768 ];
-      for ( int i = 0; i < 256; i++ )
+      var grey = new byte[ ActPalette.FileSize ];
+      for ( int i = 0; i < ActPalette.ColorCount; i++ )
         grey[ i * 3 ] = grey[ i * 3 + 1 ] = grey[ i * 3 + 2 ] = (byte) i;
       return new ActPalette( grey );
     }
