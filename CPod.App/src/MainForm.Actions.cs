@@ -459,7 +459,7 @@ namespace CPod.App
     {
       var entry = SelectedEntries().FirstOrDefault();
       if ( entry is null || _archive is null ) return;
-      var name = Prompt( "Rename entry", "New name:", entry.Path, 31 );
+      var name = Prompt( "Rename entry", "New name:", entry.Path, Pod1Format.MaxPath );
       // Null means the prompt was cancelled.
       if ( name is null ) return;
       try

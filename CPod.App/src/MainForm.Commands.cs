@@ -436,7 +436,7 @@ public sealed partial class MainForm : Form
         // The comment is capped at 79 characters. A null result means the prompt was cancelled,
         // and the comment is left unchanged.
         var value = this.Prompt("Archive comment", "Comment (maximum 79 characters):",
-            _archive.Comment, 79);
+            _archive.Comment, Pod1Format.MaxComment);
         if (value is null) return;
         _archive.Comment = value;
         UpdateUi();
