@@ -460,7 +460,7 @@ public sealed partial class MainForm : Form
     private void ShowShortcuts()
     {
         // Enumerate the menu rather than maintaining a second, parallel list — a shortcut added later would otherwise be silently missing here.
-        var sb = new List<string>();
+        var lines = new List<string>();
         foreach (ToolStripItem item in MainMenuStrip!.Items)
         {
             if (item is not ToolStripMenuItem top)
@@ -479,11 +479,11 @@ public sealed partial class MainForm : Form
             {
                 continue;
             }
-            sb.Add(MenuLabel(top.Text) + ":");
-            sb.AddRange(items);
-            sb.Add("");
+            lines.Add(MenuLabel(top.Text) + ":");
+            lines.AddRange(items);
+            lines.Add("");
         }
-        sb.AddRange(new[]
+        lines.AddRange(new[]
         {
             "Model viewer (with a .BIN or .CPT selected):",
             "    T                     Textured",
@@ -524,7 +524,7 @@ public sealed partial class MainForm : Form
                 ScrollBars = ScrollBars.Vertical,
                 Dock = DockStyle.Fill,
                 Font = new Font(FontFamily.GenericMonospace, 9f),
-                Text = string.Join("\r\n", sb),
+                Text = string.Join("\r\n", lines),
                 WordWrap = false,
             };
             Button close = new Button { Text = "Close", DialogResult = DialogResult.OK, Anchor = AnchorStyles.Right, Width = 90 };
