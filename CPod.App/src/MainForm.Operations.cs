@@ -465,10 +465,6 @@ public sealed partial class MainForm : Form
         {
             if (item is not ToolStripMenuItem top)
             {
-                // Shortcut text is padded to 21 columns so that, after the four-space indent and
-                // one space, every label starts at column 26, the same column as the fixed
-                // model-viewer lines below. This alignment depends on the monospace font and
-                // WordWrap being off.
                 continue;
             }
             var items = new List<string>();
@@ -576,6 +572,10 @@ public sealed partial class MainForm : Form
                     continue;
                 }
                 string keys = new KeysConverter().ConvertToString(mi.ShortcutKeys) ?? "";
+                // Shortcut text is padded to 21 columns so that, after the four-space indent and
+                // one space, every label starts at column 26, the same column as the fixed
+                // model-viewer lines. This alignment depends on the monospace font and WordWrap
+                // being off.
                 into.Add($"    {keys,-21} {MenuLabel(mi.Text)}");
             }
         }
