@@ -343,8 +343,7 @@ public sealed partial class MainForm : Form
             long total = 0;
             foreach (var entry in entries)
             {
-                var staged = StageForClipboard(entry);
-                list.Add(staged);
+                list.Add(StageForClipboard(entry));
                 total += entry.Size;
             }
 
