@@ -504,9 +504,9 @@ namespace CPod.App
       {
         // This releases the player and stream if construction or playback failed partway.
         StopSound();
-        var tellMusic = music ? "The game would not play this file either." :
+        var hint = music ? "The game would not play this file either." :
                         "Windows only plays uncompressed PCM WAV files; MTM2 sounds using another encoding will need an external player.";
-        MessageBox.Show( this, $"{entry.Path} could not be played.\n\n{ex.Message}\n\n{tellMusic}",
+        MessageBox.Show( this, $"{entry.Path} could not be played.\n\n{ex.Message}\n\n{hint}",
             "Could not play sound", MessageBoxButtons.OK, MessageBoxIcon.Warning );
       }
     }
