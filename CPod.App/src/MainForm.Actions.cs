@@ -549,9 +549,9 @@ namespace CPod.App
       }
 
       // Decoding runs off the UI thread; the result is shown only if the entry is still selected.
-      var music = "game music only: the game refuses an .mp3 or .ogg as a sound effect";
+      var musicNote = "game music only: the game refuses an .mp3 or .ogg as a sound effect";
       const string LABEL = "A game music track";
-      _imageInfo.Text = $"{entry.Path}\nDecoding…  •  {entry.Size:N0} bytes  •  {music}";
+      _imageInfo.Text = $"{entry.Path}\nDecoding…  •  {entry.Size:N0} bytes  •  {musicNote}";
 
       var selected = entry;
 
@@ -563,7 +563,7 @@ namespace CPod.App
             // The reply is dropped when another entry (or none) has been selected since decoding
             // began. The comparison is by reference.
             if ( selected != SelectedEntries().FirstOrDefault() ) return;
-            var label = music is not null ? LABEL : "";
+            var label = musicNote is not null ? LABEL : "";
             // A faulted task wraps the error in an AggregateException, so the inner message is
             // preferred.
             _imageInfo.Text = t.IsFaulted
