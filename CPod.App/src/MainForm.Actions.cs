@@ -228,7 +228,7 @@ namespace CPod.App
     }
 
     /// <summary>
-    /// Writes one of the library's dialogs to a PNG: <c>podzip</c>, <c>integration</c>,
+    /// Writes one of the app's dialogs to a PNG: <c>podzip</c>, <c>integration</c>,
     /// <c>podini</c> or <c>settings</c>.
     /// </summary>
     /// <remarks>

@@ -447,7 +447,7 @@ public sealed partial class MainForm : Form
         try
         {
             string exe = typeof(MainForm).Assembly.Location;
-            // An empty process path or any extraction failure yields null, leaving the form with
+            // An empty assembly location or any extraction failure yields null, leaving the form with
             // its default icon.
             return exe.Length > 0 ? Icon.ExtractAssociatedIcon(exe) : null;
         }
