@@ -39,7 +39,7 @@ namespace CPod.App
       var bytes = _archive!.Read( entry );
       // An .ACT palette is 256 colours of 3 bytes, 768 bytes in all; any other size is reported,
       // not drawn.
-      if ( bytes.Length != 768 )
+      if ( bytes.Length != ActPalette.FileSize )
       {
         _imageInfo.Text = $"{entry.Path} — expected 768 bytes, found {bytes.Length:N0}.";
         _image.Image = null;
@@ -53,7 +53,7 @@ namespace CPod.App
       var pixels = new byte[ 384 * 384 * 3 ];
       var surface = new Surface( 384, 384, SurfaceFormat.Bgr24, pixels );
 
-      for ( int j = 0; j < 256; j++ )
+      for ( int j = 0; j < ActPalette.ColorCount; j++ )
       {
         var (r, g, b) = palette[ j ];
         // For example, index 37 lands in column 5, row 2, at pixel (120, 48).
@@ -74,7 +74,7 @@ namespace CPod.App
 
       // A ReservedStart of 256 means no index is reserved, since indices run 0 to 255.
       _imageInfo.Text = $"{entry.Path}\n{palette.DistinctColorCount} distinct colours  •  " +
-                        ( palette.ReservedStart < 256
+                        ( palette.ReservedStart < ActPalette.ColorCount
                             ? $"indices {palette.ReservedStart}-255 are a reserved block (MTM2 owns these)"
                             : "no reserved block detected" );
       _tabs.SelectedIndex = 0;
@@ -88,7 +88,7 @@ namespace CPod.App
 
       // The sibling is used only when it is exactly 768 bytes; otherwise the default file is
       // tried.
-      if ( fromPod is { Size: 768 } )
+      if ( fromPod is { Size: ActPalette.FileSize } )
         return new ActPalette( _archive.Read( fromPod ) );
 
       var external = _settings.DefaultActPath;
@@ -104,7 +104,7 @@ namespace CPod.App
     private string PaletteSourceLabel( PodEntry entry )
     {
       var sibling = System.IO.Path.ChangeExtension( entry.Path, ".ACT" );
-      if ( _archive!.Find( sibling ) is { Size: 768 } ) return sibling;
+      if ( _archive!.Find( sibling ) is { Size: ActPalette.FileSize } ) return sibling;
 
       var external = _settings.DefaultActPath;
       if ( external is not null && System.IO.File.Exists( external ) )
@@ -120,7 +120,7 @@ namespace CPod.App
       var pixels = new byte[ 384 * 384 * 3 ];
       // This uses the same 384 by 384 layout as ShowPalette: 16 cells of 24 pixels a side.
       var surface = new Surface( 384, 384, SurfaceFormat.Bgr24, pixels );
-      for ( int j = 0; j < 256; j++ )
+      for ( int j = 0; j < ActPalette.ColorCount; j++ )
       {
         var (r, g, b) = palette[ j ];
         int x0 = ( j % 16 ) * cell,  y0 = ( j / 16 ) * cell;
@@ -143,8 +143,8 @@ namespace CPod.App
     /// <summary>A 256-level grey ramp.</summary>
     private static ActPalette Grayscale()
     {
-      var grey = new byte[ 768 ];
-      for ( int i = 0; i < 256; i++ )
+      var grey = new byte[ ActPalette.FileSize ];
+      for ( int i = 0; i < ActPalette.ColorCount; i++ )
         grey[ i * 3 ] = grey[ i * 3 + 1 ] = grey[ i * 3 + 2 ] = (byte) i;
       return new ActPalette( grey );
     }
@@ -228,7 +228,7 @@ namespace CPod.App
     }
 
     /// <summary>
-    /// Writes one of the library's dialogs to a PNG: <c>podzip</c>, <c>integration</c>,
+    /// Writes one of the app's dialogs to a PNG: <c>podzip</c>, <c>integration</c>,
     /// <c>podini</c> or <c>settings</c>.
     /// </summary>
     /// <remarks>
@@ -459,7 +459,7 @@ namespace CPod.App
     {
       var entry = SelectedEntries().FirstOrDefault();
       if ( entry is null || _archive is null ) return;
-      var name = Prompt( "Rename entry", "New name:", entry.Path, 31 );
+      var name = Prompt( "Rename entry", "New name:", entry.Path, Pod1Format.MaxPath );
       // Null means the prompt was cancelled.
       if ( name is null ) return;
       try
@@ -504,9 +504,9 @@ namespace CPod.App
       {
         // This releases the player and stream if construction or playback failed partway.
         StopSound();
-        var tellMusic = music ? "The game would not play this file either." :
+        var hint = music ? "The game would not play this file either." :
                         "Windows only plays uncompressed PCM WAV files; MTM2 sounds using another encoding will need an external player.";
-        MessageBox.Show( this, $"{entry.Path} could not be played.\n\n{ex.Message}\n\n{tellMusic}",
+        MessageBox.Show( this, $"{entry.Path} could not be played.\n\n{ex.Message}\n\n{hint}",
             "Could not play sound", MessageBoxButtons.OK, MessageBoxIcon.Warning );
       }
     }
@@ -549,9 +549,9 @@ namespace CPod.App
       }
 
       // Decoding runs off the UI thread; the result is shown only if the entry is still selected.
-      var music = "game music only: the game refuses an .mp3 or .ogg as a sound effect";
+      var musicNote = "game music only: the game refuses an .mp3 or .ogg as a sound effect";
       const string LABEL = "A game music track";
-      _imageInfo.Text = $"{entry.Path}\nDecoding…  •  {entry.Size:N0} bytes  •  {music}";
+      _imageInfo.Text = $"{entry.Path}\nDecoding…  •  {entry.Size:N0} bytes  •  {musicNote}";
 
       var selected = entry;
 
@@ -563,7 +563,7 @@ namespace CPod.App
             // The reply is dropped when another entry (or none) has been selected since decoding
             // began. The comparison is by reference.
             if ( selected != SelectedEntries().FirstOrDefault() ) return;
-            var label = music is not null ? LABEL : "";
+            var label = musicNote is not null ? LABEL : "";
             // A faulted task wraps the error in an AggregateException, so the inner message is
             // preferred.
             _imageInfo.Text = t.IsFaulted

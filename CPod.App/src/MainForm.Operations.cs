@@ -447,7 +447,7 @@ public sealed partial class MainForm : Form
         try
         {
             string exe = typeof(MainForm).Assembly.Location;
-            // An empty process path or any extraction failure yields null, leaving the form with
+            // An empty assembly location or any extraction failure yields null, leaving the form with
             // its default icon.
             return exe.Length > 0 ? Icon.ExtractAssociatedIcon(exe) : null;
         }
@@ -460,15 +460,11 @@ public sealed partial class MainForm : Form
     private void ShowShortcuts()
     {
         // Enumerate the menu rather than maintaining a second, parallel list — a shortcut added later would otherwise be silently missing here.
-        var sb = new List<string>();
+        var lines = new List<string>();
         foreach (ToolStripItem item in MainMenuStrip!.Items)
         {
             if (item is not ToolStripMenuItem top)
             {
-                // Shortcut text is padded to 21 columns so that, after the four-space indent and
-                // one space, every label starts at column 26, the same column as the fixed
-                // model-viewer lines below. This alignment depends on the monospace font and
-                // WordWrap being off.
                 continue;
             }
             var items = new List<string>();
@@ -479,11 +475,11 @@ public sealed partial class MainForm : Form
             {
                 continue;
             }
-            sb.Add(MenuLabel(top.Text) + ":");
-            sb.AddRange(items);
-            sb.Add("");
+            lines.Add(MenuLabel(top.Text) + ":");
+            lines.AddRange(items);
+            lines.Add("");
         }
-        sb.AddRange(new[]
+        lines.AddRange(new[]
         {
             "Model viewer (with a .BIN or .CPT selected):",
             "    T                     Textured",
@@ -524,7 +520,7 @@ public sealed partial class MainForm : Form
                 ScrollBars = ScrollBars.Vertical,
                 Dock = DockStyle.Fill,
                 Font = new Font(FontFamily.GenericMonospace, 9f),
-                Text = string.Join("\r\n", sb),
+                Text = string.Join("\r\n", lines),
                 WordWrap = false,
             };
             Button close = new Button { Text = "Close", DialogResult = DialogResult.OK, Anchor = AnchorStyles.Right, Width = 90 };
@@ -576,6 +572,10 @@ public sealed partial class MainForm : Form
                     continue;
                 }
                 string keys = new KeysConverter().ConvertToString(mi.ShortcutKeys) ?? "";
+                // Shortcut text is padded to 21 columns so that, after the four-space indent and
+                // one space, every label starts at column 26, the same column as the fixed
+                // model-viewer lines. This alignment depends on the monospace font and WordWrap
+                // being off.
                 into.Add($"    {keys,-21} {MenuLabel(mi.Text)}");
             }
         }
