@@ -52,7 +52,7 @@ public sealed partial class MainForm : Form
     private string _editError;          // why the box cannot be edited, if it cannot
 
     // Edits made in the Text tab.
-    private readonly Dictionary<PodEntry, (IPayloadSource Source, byte[] Original)> _textEdits = new();
+    private readonly Dictionary<PodEntry, (IPayloadSource Original, byte[] Saved)> _textEdits = new();
     private PodArchive _textEditsArchive;
 
     private readonly ModelRenderer _renderer = new();
