@@ -323,17 +323,17 @@ public sealed partial class MainForm : Form
             if (single && Formats.Tracks.PodContents.IsTrackPath(first.Path))
                 try { sit = Formats.Tracks.SitFile.Parse(_archive.Read(first)); } catch { }
             // Conversion is offered only when the parse found a race-type label.
-            bool version = sit is not null && sit.RaceTypeLabelIndex >= 0;
-            _ctxSmallTires.Visible = version && !sit.IsSmallTires;
-            _ctxBigTires.Visible   = version &&  sit.IsSmallTires;
-            _ctxRaceType.Visible   = version;
+            bool canConvert = sit is not null && sit.RaceTypeLabelIndex >= 0;
+            _ctxSmallTires.Visible = canConvert && !sit.IsSmallTires;
+            _ctxBigTires.Visible   = canConvert &&  sit.IsSmallTires;
+            _ctxRaceType.Visible   = canConvert;
             // The version check depends only on the path, so it still shows for a track whose
             // parse failed.
             _ctxVersion.Visible = single && Formats.Tracks.PodContents.IsTrackPath(first.Path);
             // The submenu is rebuilt on each opening. Without this, items for the previously
             // selected track would pile up.
             _ctxRaceType.DropDownItems.Clear();
-            if (version)
+            if (canConvert)
             {
                 // The entry is captured when the menu opens. A conversion picked later acts on
                 // that entry even if the selection changes while the submenu is open.
