@@ -411,7 +411,7 @@ public sealed partial class MainForm : Form
                 {
                     findings.Add(new WorldV6Finding(
                         entry.Path, entry.Path, WorldV6Issue.TooManyCheckpoints,
-                        warning, sit.CheckpointCount > 100));
+                        warning, sit.CheckpointCount > SitFile.EngineMaxCheckpoints));
                 }
             }
         }
