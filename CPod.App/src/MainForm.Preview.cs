@@ -634,7 +634,7 @@ public sealed partial class MainForm : Form
 	{
 		// When a scale is found it applies to both the preview and the Enlarge view.
 		if (WorldV6Check.ScaleFor(_archive!, entry.Path) is { } scale)
-			heights = heights.WithScale(scale.Item1, scale.Item2);
+			heights = heights.WithScale(scale.Step, scale.Base);
 
 		ShowModelSurface(false);
 		_enlarge = () => heights.ToSurface();
