@@ -15,8 +15,6 @@ public sealed partial class MainForm : Form
 
     // ---- keyframe animation -----------------------------------------------------
 
-    /// Play/pause
-
     private void ToggleKeyframePlayback()
     {
         // With fewer than two frames there is nothing to animate, and the button legend is empty.
@@ -76,7 +74,7 @@ public sealed partial class MainForm : Form
         _keyframeIndex = index;
         _model = _keyframeModels[index];
         _modelTextures = _keyframeTextures[index];
-        // The returned dictionary is dropped. The call re-fills _textureDetails through its ref
+        // The returned dictionary is dropped. The call re-fills _textureDetails through its out
         // argument, so the missing-texture report describes this frame rather than whichever frame
         // loaded last.
         LoadModelTextures(_model);
