@@ -267,8 +267,7 @@ public sealed partial class MainForm : Form
         Func<string, (byte[] Data, string Source)?> read;
         try
         {
-            var library = EnsureTextureLibrary();
-            read = library.ReadModel;
+            read = EnsureTextureLibrary().ReadModel;
         }
         catch (Exception)
         {
@@ -629,7 +628,7 @@ public sealed partial class MainForm : Form
                         });
                     }
                     g.DrawString(text, font, glyph,
-                        (float)(gx + icon + gap), y + 5);
+                        gx + icon + gap, y + 5);
                 }
                 _softButtonBounds = new Rectangle(x, y, w, h);
             }
