@@ -434,7 +434,7 @@ public sealed partial class MainForm : Form
         // it yet. The software picture carries its own legend.
         _imageInfo.Text = !UsingGl || _gl.OverlayReady
             ? _modelInfo
-            : _modelInfo + "\nDrag to rotate   •   T textured   •   F flat   •   W wireframe   •   V vertices   •   right-click for the texture list"
+            : _modelInfo + "\n" + ModelControlsHint
                          + (_modelNote.Length > 0 ? "   •   " + _modelNote : "");
     }
 
