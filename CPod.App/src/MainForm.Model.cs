@@ -491,11 +491,11 @@ public sealed partial class MainForm : Form
     {
         if (_settings.GameDirectory is { Length: > 0 } dir && Directory.Exists(dir))
             return dir;
-        if (_settings.PodIniPath is { } pod && File.Exists(pod))
-            return Path.GetDirectoryName(pod);
+        if (_settings.PodIniPath is { } podIni && File.Exists(podIni))
+            return Path.GetDirectoryName(podIni);
         // The open archive's folder is tried before the program's own, and either must hold
         // pod.ini.
-        foreach (var candidate in new[] { _archive?.FilePath is { } a ? Path.GetDirectoryName(a) : null, AppContext.BaseDirectory })
+        foreach (var candidate in new[] { _archive?.FilePath is { } archivePath ? Path.GetDirectoryName(archivePath) : null, AppContext.BaseDirectory })
             if (candidate != null && File.Exists(Path.Combine(candidate, "pod.ini")))
                 return candidate;
         return null;
