@@ -15,8 +15,6 @@ public sealed partial class MainForm : Form
 
     // ---- keyframe animation -----------------------------------------------------
 
-    /// Play/pause
-
     private void ToggleKeyframePlayback()
     {
         // With fewer than two frames there is nothing to animate, and the button legend is empty.
@@ -76,7 +74,7 @@ public sealed partial class MainForm : Form
         _keyframeIndex = index;
         _model = _keyframeModels[index];
         _modelTextures = _keyframeTextures[index];
-        // The returned dictionary is dropped. The call re-fills _textureDetails through its ref
+        // The returned dictionary is dropped. The call re-fills _textureDetails through its out
         // argument, so the missing-texture report describes this frame rather than whichever frame
         // loaded last.
         LoadModelTextures(_model);
@@ -269,8 +267,7 @@ public sealed partial class MainForm : Form
         Func<string, (byte[] Data, string Source)?> read;
         try
         {
-            var library = EnsureTextureLibrary();
-            read = library.ReadModel;
+            read = EnsureTextureLibrary().ReadModel;
         }
         catch (Exception)
         {
@@ -437,7 +434,7 @@ public sealed partial class MainForm : Form
         // it yet. The software picture carries its own legend.
         _imageInfo.Text = !UsingGl || _gl.OverlayReady
             ? _modelInfo
-            : _modelInfo + "\nDrag to rotate   •   T textured   •   F flat   •   W wireframe   •   V vertices   •   right-click for the texture list"
+            : _modelInfo + "\n" + ModelControlsHint
                          + (_modelNote.Length > 0 ? "   •   " + _modelNote : "");
     }
 
@@ -494,11 +491,11 @@ public sealed partial class MainForm : Form
     {
         if (_settings.GameDirectory is { Length: > 0 } dir && Directory.Exists(dir))
             return dir;
-        if (_settings.PodIniPath is { } pod && File.Exists(pod))
-            return Path.GetDirectoryName(pod);
+        if (_settings.PodIniPath is { } podIni && File.Exists(podIni))
+            return Path.GetDirectoryName(podIni);
         // The open archive's folder is tried before the program's own, and either must hold
         // pod.ini.
-        foreach (var candidate in new[] { _archive?.FilePath is { } a ? Path.GetDirectoryName(a) : null, AppContext.BaseDirectory })
+        foreach (var candidate in new[] { _archive?.FilePath is { } archivePath ? Path.GetDirectoryName(archivePath) : null, AppContext.BaseDirectory })
             if (candidate != null && File.Exists(Path.Combine(candidate, "pod.ini")))
                 return candidate;
         return null;
@@ -631,7 +628,7 @@ public sealed partial class MainForm : Form
                         });
                     }
                     g.DrawString(text, font, glyph,
-                        (float)(gx + icon + gap), y + 5);
+                        gx + icon + gap, y + 5);
                 }
                 _softButtonBounds = new Rectangle(x, y, w, h);
             }
